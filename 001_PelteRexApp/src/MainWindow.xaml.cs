@@ -201,7 +201,7 @@ public partial class MainWindow : Window
         }
 
         // 首次使用后打开软件库，而不是把“开始真实配置”误放在一个没有可信服务目录的地方。
-        if (_flow.State.Step == FlowStep.NotStarted)
+        if (_flow.State.Step == FlowStep.Welcome)
         {
             RenderFlow(_flow.Start());
         }
@@ -246,7 +246,7 @@ public partial class MainWindow : Window
         AdvanceButton.Content = state.SelectedEntryId is null ? "去软件库选择 Agent →" : "重新选择 Agent →";
 
         // 用友好界面反映步骤状态
-        if (state.Step is FlowStep.NotStarted or FlowStep.CatalogReady)
+        if (state.Step is FlowStep.Welcome or FlowStep.ChooseAgent)
         {
             StepHeadingText.Text = "先选一个你想使用的 Agent";
             StepBodyText.Text = "从软件库打开详情，再点「查看配置步骤」。我们会说明这个软件能否接入你选择的服务；未验证的配置不会写入。";
@@ -263,7 +263,7 @@ public partial class MainWindow : Window
         }
 
         // 允许界面展示尚未验收的适配说明——但真实写入仍由蓝图未覆盖原因阻断。
-        if (state.SelectedEntryId is not null && state.Step is FlowStep.AgentSelected or FlowStep.DownloadReady)
+        if (state.SelectedEntryId is not null && state.Step is FlowStep.PrepareAgent or FlowStep.ConfigureService)
         {
             var guide = AgentGuide.For(state.SelectedEntryId);
             StepHeadingText.Text = "配置 " + guide.OriginalName;
@@ -275,13 +275,13 @@ public partial class MainWindow : Window
 
     private static string StepText(FlowStep step) => step switch
     {
-        FlowStep.NotStarted => "首次启动",
-        FlowStep.CatalogReady => "选择 Agent",
-        FlowStep.AgentSelected => "下载或打开官方入口",
-        FlowStep.DownloadReady => "选择适用服务",
-        FlowStep.ProfileUriReady => "配置预览",
-        FlowStep.ConfigWritten => "写入结果",
-        FlowStep.ConfigBlocked => "失败说明",
+        FlowStep.Welcome => "首次启动",
+        FlowStep.ChooseAgent => "选择 Agent",
+        FlowStep.PrepareAgent => "下载或打开官方入口",
+        FlowStep.ConfigureService => "选择适用服务",
+        FlowStep.Preview => "配置预览",
+        FlowStep.Complete => "写入结果",
+        FlowStep.Failure => "失败说明",
         _ => "恢复说明"
     };
 

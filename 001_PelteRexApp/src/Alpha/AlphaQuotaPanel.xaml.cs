@@ -399,3 +399,24 @@ public partial class AlphaQuotaPanel : UserControl
             AccountInputStateText.Text);
     }
 }
+
+/// <summary>
+/// Snapshot of the panel for the checks: secrets appear only as presence flags and lengths.
+/// </summary>
+internal sealed record AlphaQuotaUiState(
+    bool HasKey,
+    string Quota,
+    string QuotaState,
+    string Status,
+    string KeyInputState,
+    bool RefreshEnabled,
+    bool AccessAllowed,
+    bool IsRefreshing,
+    bool IsKeyVisible,
+    int PlaintextLength,
+    bool HasAccountToken,
+    bool AccountRefreshEnabled,
+    bool IsAccountRefreshing,
+    string AccountAmount,
+    string AccountDetail,
+    string AccountInputState);

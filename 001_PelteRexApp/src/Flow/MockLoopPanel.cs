@@ -100,8 +100,8 @@ public sealed class MockLoopPanel
             "离线夹具目标（可丢弃目录）",
             _target.Identity,
             _engine,
-            foregroundVerified: true,
-            plan: _target.PlannedWrites);
+            mockMode: true,
+            writePlanner: _target.PlannedWrites);
         return "已创建可丢弃目标：" + _target.ConfigPath;
     }
 
@@ -177,13 +177,13 @@ public sealed class MockLoopPanel
     private static WizardState NotReady()
     {
         return new WizardState(
-            WizardStep.Detect,
+            WizardStep.Idle,
             "离线 Mock 模式尚未初始化",
             "先点击「初始化离线 Mock 目标」，再按顺序导入、预览、确认、应用。",
             new[] { "点击初始化按钮。" },
             new[] { "尚未创建可丢弃目标。" },
-            detectReadOnly: true,
-            modeLabel: ModeLabel,
+            MockMode: true,
+            ModeLabel: ModeLabel,
             null,
             null,
             null,

@@ -46,7 +46,7 @@ public static class MockLoopRunner
 
         var selected = panel.SelectTarget();
 
-        var keyStep = panel.ImportKey(fakeKey, productAuthorized: true);
+        var keyStep = panel.ImportKey(fakeKey, userConfirmed: true);
 
         var preview = panel.Preview();
         // The baseline hash is taken after Preview and before Apply, so the rollback check
@@ -57,13 +57,13 @@ public static class MockLoopRunner
         // preview gives an empty string, which counts as no plaintext.
         bool previewShowsPlaintext = previewLines.Contains(fakeKey, StringComparison.Ordinal);
 
-        var applied = panel.Apply(productAuthorized: true);
+        var applied = panel.Apply(userConfirmed: true);
         var afterApplySha = panel.ConfigSha256();
         // The key must actually appear in the config after Apply. Without this, a rollback that
         // had nothing to undo would still pass.
         bool keyWritten = panel.ReadConfig().Contains(fakeKey, StringComparison.Ordinal);
 
-        var restored = panel.Restore(productAuthorized: true);
+        var restored = panel.Restore(userConfirmed: true);
         var afterRestoreSha = panel.ConfigSha256();
         var restoredContent = panel.ReadConfig();
 
@@ -85,7 +85,7 @@ public static class MockLoopRunner
         // Every condition must hold, so a single misplaced step turns the verdict into FAIL and
         // the exit code into 1.
         bool ok =
-            applied.Step == WizardStep.Result && applied.LastOutcome?.ToString() == "ConfigWritten"
+            applied.Step == WizardStep.Applied && applied.LastOutcome?.ToString() == "ConfigWritten"
             && restored.Step == WizardStep.Restored
             && keyWritten
             && rolledBack

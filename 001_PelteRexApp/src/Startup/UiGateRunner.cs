@@ -3,36 +3,10 @@ using System.Text.Json;
 
 namespace PelteRex.App.Startup;
 
-/// <summary>
-/// Each array holds paths sorted ordinally.
-/// </summary>
-public sealed record UiGateFileDelta(
-    string[] Created,
-    string[] Changed,
-    string[] Deleted);
-
-public static class UiGateEvidence
-{
-    /// <summary>
-    /// Paths match case-insensitively, and "changed" means the key is on both sides with a
-    /// different hash. For example, before {a:1, b:2} and after {A:1, b:3, c:4} give Created [c],
-    /// Changed [b], Deleted []. Input keys differing only by case make the dictionary copy throw.
-    /// </summary>
-    public static UiGateFileDelta Compare(
-        IReadOnlyDictionary<string, string> before,
-        IReadOnlyDictionary<string, string> after)
-    {
-        var old = new Dictionary<string, string>(before, StringComparer.OrdinalIgnoreCase);
-        var now = new Dictionary<string, string>(after, StringComparer.OrdinalIgnoreCase);
-        return new UiGateFileDelta(
-            now.Keys.Except(old.Keys, StringComparer.OrdinalIgnoreCase).Order(StringComparer.Ordinal).ToArray(),
-            now.Where(pair => old.TryGetValue(pair.Key, out string? prior) && prior != pair.Value)
-                .Select(pair => pair.Key).Order(StringComparer.Ordinal).ToArray(),
-            old.Keys.Except(now.Keys, StringComparer.OrdinalIgnoreCase).Order(StringComparer.Ordinal).ToArray());
-    }
-}
-
 internal sealed record WindowsMirrorFallbackCheck(string id, bool passed, string detail);
+
+/// <summary>One result of the app's own UI check suites; the same shape as WindowsMirrorFallbackCheck, so both serialize alike.</summary>
+public sealed record AlphaQuotaUiCheck(string id, bool passed, string detail);
 
 /// <summary>控件门禁检查：读取真实控件状态并触发受控处理器，比对安装根目录前后的文件哈希，把结果写成 JSON 证据；不做物理点击，也不做视觉验收。</summary>
 public static class UiGateRunner

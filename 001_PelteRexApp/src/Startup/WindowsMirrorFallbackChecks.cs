@@ -7,7 +7,6 @@ using PelteRex.App.Updates;
 using PelteRex.Core;
 using PelteRex.Core.Distribution;
 using PelteRex.Core.Media;
-using PelteRex.Core.Storage;
 using PelteRex.Platform.Windows.Desktop;
 using PathGuard = PelteRex.Core.Paths.ReparseAwarePathGuard;
 
@@ -295,7 +294,7 @@ internal static class WindowsMirrorFallbackChecks
     private sealed class FixtureMedia : IAuthorizationMediaProbe
     {
         public Task<MediaIdentityResult> ProbeAsync(CancellationToken token) => Task.FromResult(
-            new MediaIdentityResult(MediaIdentityOutcome.Verified, "SYNTHETIC", "离线夹具", "2026-10-06"));
+            new MediaIdentityResult(MediaIdentityOutcome.ConfirmedOriginal, "SYNTHETIC", "离线夹具", "2026-10-06"));
     }
 
     private sealed class FixtureTrust : IWindowsFileTrustVerifier

@@ -34,7 +34,7 @@ public sealed record UpdateCenterRow(string Id, string Name, string InstalledVer
         "通义千问" => "Q",
         "Kimi" => "K",
         "Ollama" => "O",
-        "WorkBuddy" => "W",
+        "workbuddy" => "W",
         _ => string.IsNullOrEmpty(Name) ? "A" : Name[..1],
     };
     public string IconBackground => Name switch
@@ -48,7 +48,7 @@ public sealed record UpdateCenterRow(string Id, string Name, string InstalledVer
         "Gemini" => "#E3EAFB",
         "Kimi" => "#292F32",
         "Ollama" => "#E6E8E5",
-        "WorkBuddy" => "#F9EAAE",
+        "workbuddy" => "#F9EAAE",
         _ => "#E8EDEC",
     };
     public string IconForeground => Name switch
@@ -59,7 +59,7 @@ public sealed record UpdateCenterRow(string Id, string Name, string InstalledVer
         "通义千问" => "#6549AB",
         "Meta AI" => "#2862BA",
         "Gemini" => "#4F65B3",
-        "WorkBuddy" => "#7C651E",
+        "workbuddy" => "#7C651E",
         _ => "#3E5D52",
     };
     public string InstalledVersionCaption => InstalledVersion == "尚未检测" ? "未检测" : InstalledVersion;
@@ -121,3 +121,6 @@ public sealed class UpdateCenterSelectionChangedEventArgs : EventArgs
 public sealed record UpdateCenterUiState(int RowCount, string SelectedId, string Status, string DownloadDirectory,
     bool IsBusy, bool IsReadOnly, string ReadOnlyReason, bool IsProgressIndeterminate, double ProgressPercent, string ProgressText,
     IReadOnlyDictionary<UpdateCenterAction, bool> EnabledActions);
+
+/// <summary>软件库视图可请求的动作。</summary>
+public enum UpdateCenterAction { Refresh, Download, Resume, Pause, Cancel, SelectFolder, OpenInstaller }
