@@ -58,7 +58,7 @@ public static class DownloadLocationPolicy
         var candidates = volumes
             .Select(Normalize)
             .Where(x => x is not null
-                && x.Kind == DownloadVolumeKind.Fixed
+                && x.Kind == DownloadVolumeKind.FixedLocal
                 && x.IsReady
                 && !x.IsSystemVolume
                 && !x.RootIsReparsePoint

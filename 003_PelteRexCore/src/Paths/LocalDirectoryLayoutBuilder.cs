@@ -53,6 +53,7 @@ public static class LocalDirectoryLayoutBuilder
         LayoutVerdict verdict = blockedByCloud.Count > 0 ? LayoutVerdict.BlockedSyncRedirection : LayoutVerdict.Ready;
         if (blockedByCloud.Count > 0)
         {
+            notes.AddRange(blockedByCloud);
             notes.Add("已阻止将恢复副本、暂存与秘密材料写入上述同步目录；需改到本机非同步私有目录后再写秘密。");
         }
 
