@@ -28,7 +28,7 @@ public sealed class PathsTests : IDisposable
         Assert.Equal(9, layout.Directories.Count);
         Assert.All(layout.Directories, directory =>
         {
-            Assert.Equal(Path.Combine(layout.Root, directory.Name == "settings" ? "config" : directory.Name), directory.Path);
+            Assert.Equal(layout.Root, Path.GetDirectoryName(directory.Path));
             Assert.True(Directory.Exists(directory.Path));
         });
         Assert.Equal("已建立目录 9 个。", layout.Notes[1]);

@@ -45,7 +45,7 @@ public static class DiagnosticsExporter
                 level = entry.Level.ToString(),
                 levelText = entry.LevelText,
                 message = Clean(entry.Message),
-                fields = entry.Fields.ToDictionary(field => Clean(field.Key), field => Clean(field.Value), StringComparer.Ordinal)
+                fields = CleanFields(entry.Fields, known)
             }).ToList(),
             operations = operations.Select(operation => new
             {
@@ -71,5 +71,14 @@ public static class DiagnosticsExporter
         }
 
         return new DiagnosticsExportResult(path);
+    }
+
+    // Keys are masked as well; two keys that mask to the same text keep the later value.
+    private static Dictionary<string, string> CleanFields(IReadOnlyDictionary<string, string> fields, IReadOnlyList<string> secrets)
+    {
+        var cleaned = new Dictionary<string, string>(StringComparer.Ordinal);
+        foreach (var field in fields)
+            cleaned[SecretMasker.Redact(field.Key, secrets)] = SecretMasker.Redact(field.Value, secrets);
+        return cleaned;
     }
 }
