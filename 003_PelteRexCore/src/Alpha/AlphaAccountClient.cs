@@ -178,7 +178,7 @@ public sealed class AlphaAccountClient
             // For example, a quota of 1,000,000 with quota_per_unit 500,000 gives 2 USD. At a CNY
             // rate of 7 it gives 14. Decimal overflow is caught below.
             return AlphaAccountBalanceResult.Success(new AlphaAccountBalance(
-                RemainingAmount: rawRemaining / divisor * multiplier,
+                Remaining: rawRemaining / divisor * multiplier,
                 DisplayUnit: unit,
                 RawQuotaRemaining: rawRemaining,
                 ObservedAtUtc: DateTimeOffset.UtcNow));

@@ -124,7 +124,7 @@ public sealed class DownloadCoordinator
         var (leafKind, leafReason) = PathSafety.InspectLeafName(plan.LocalFileName);
         // A rejected name returns before any directory is created or any transfer starts, so it
         // leaves nothing on disk.
-        if (leafKind != PathRejectionKind.Accepted)
+        if (leafKind != PathRejectionKind.None)
         {
             return new DownloadRunResult(
                 DownloadOutcomeKind.BlockedBySafetyCheck,

@@ -185,9 +185,9 @@ public static class DownloadPlanFactory
             Version: request.Version,
             Architecture: request.Architecture,
             ExpectedSha256: request.ExpectedSha256,
-            Origin: trust,
+            Trust: trust,
             LocalFileName: localLeaf,
-            TrustedAuthority: assetUri.GetLeftPart(UriPartial.Authority));
+            OfficialLandingPage: assetUri.GetLeftPart(UriPartial.Authority));
 
         return new DownloadPlanResult(
             true,

@@ -1,7 +1,7 @@
 namespace PelteRex.Core.Download;
 
 public sealed record IntegrityVerdict(IntegrityVerdictKind Kind, string ChineseMessage,
-    string ActualSha256, string PublisherName)
+    string? ActualSha256 = null, string? PublisherName = null)
 {
     /// <summary>
     /// Only Verified passes; every other verdict kind fails.

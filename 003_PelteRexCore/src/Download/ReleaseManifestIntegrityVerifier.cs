@@ -173,7 +173,7 @@ public sealed class ReleaseManifestIntegrityVerifier : IFileIntegrityVerifier
                 IntegrityVerdictKind.ManifestEntryMissing,
                 $"官方发布清单（{manifest.ManifestId}）未覆盖条目 {plan.EntryId}：" +
                 "没有可信依据可核对，已按失败处理。",
-                publisher: manifest.Publisher);
+                PublisherName: manifest.Publisher);
         }
 
         // This is compared before the file is read, so an identity change is reported apart from a
@@ -185,7 +185,7 @@ public sealed class ReleaseManifestIntegrityVerifier : IFileIntegrityVerifier
                 IntegrityVerdictKind.IdentityChanged,
                 $"清单条目 {entry.EntryId} 的版本/架构（{entry.Version} / {entry.Architecture}）" +
                 $"与计划（{plan.Version} / {plan.Architecture}）不一致：已按失败处理。",
-                publisher: manifest.Publisher);
+                PublisherName: manifest.Publisher);
         }
 
         // 文件可能在下载之后就被换掉了：再读一次，逐字节核对哈希与长度，哈希和计划哈希也要一致。
@@ -194,7 +194,7 @@ public sealed class ReleaseManifestIntegrityVerifier : IFileIntegrityVerifier
             return new IntegrityVerdict(
                 IntegrityVerdictKind.IdentityChanged,
                 "文件已不存在：无法核对哈希与来源，已按失败处理。",
-                publisher: manifest.Publisher);
+                PublisherName: manifest.Publisher);
         }
 
         // The whole file is read into memory once and used for both the hash and the length.
