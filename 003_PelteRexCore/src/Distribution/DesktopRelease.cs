@@ -32,7 +32,7 @@ public sealed record DesktopRelease(
     public bool IsCompatibleWithWindows(Version localVersion)
     {
         // 取不到最低版本就按不兼容处理：不把「未知版本」错读成「达标」。
-        return Version.TryParse(MinimumWindowsVersion, out var minimumVersion) &&
+        return System.Version.TryParse(MinimumWindowsVersion, out var minimumVersion) &&
                localVersion >= minimumVersion;
     }
 }

@@ -8,7 +8,7 @@ namespace PelteRex.Core.Distribution;
 public sealed record ResumableDownloadOutcome(
     ResumableDownloadResult Result,
     string ChineseMessage,
-    string FinalPath,
+    string? FinalPath,
     long BytesReceived,
     bool Resumed,
     HttpStatusCode? StatusCode = null);

@@ -7,6 +7,7 @@ public enum DesktopBundlePlanState
     Succeeded,
     Undetermined,
     Failed,
+    PreparedOfflineAwaitingExplicitInstallationConfirmation,
 }
 
 public enum DesktopBundlePlatform
@@ -22,28 +23,36 @@ public enum DesktopBundleArchitecture
     Arm64,
     X86,
     Unknown,
+    Neutral,
 }
 
 public enum DesktopBundleSupportedScope
 {
     SupportedWindowsX64,
     OutsideSupportedScope,
+    DeclaredFileSetPathLengthHashOnly,
 }
 
 public enum DesktopBundleTrustState
 {
     TrustedBySystemRoot,
     Unknown,
+    NotVerified,
 }
 
 /// <summary>
 /// Planned files with equal path, hash, size and flag compare equal.
 /// </summary>
 public sealed record DesktopBundlePlannedFile(
-    string RelativePath,
-    string PlannedSha256,
-    long ByteCount,
-    bool DependencyManifestParsedAndPolicyChecked);
+    string FileName,
+    string Sha256,
+    long LengthBytes,
+    bool DependencyManifestParsedAndPolicyChecked,
+    string SourcePath)
+{
+    /// <summary>Set only after the staged copy is verified at its final path.</summary>
+    public string? StagedPath { get; init; }
+}
 
 /// <summary>
 /// Nothing here ties the verification flags or InstallationExecuted to State, so each flag must be
@@ -75,3 +84,30 @@ public sealed record DesktopBundlePreparationResult(
     string ChineseMessage,
     DesktopBundlePlan? Plan = null,
     IReadOnlyList<string>? RecoveryMaterialPaths = null);
+
+public enum DesktopBundleFileRole
+{
+    MainPackage,
+    Dependency,
+    License,
+}
+
+/// <summary>One declared member of the frozen bundle, relative to the request's SourceRoot.</summary>
+public sealed record DesktopBundleFileSpec(
+    string FileName,
+    string SourceRelativePath,
+    DesktopBundleFileRole Role,
+    DesktopBundlePlatform Platform,
+    DesktopBundleArchitecture Architecture,
+    long LengthBytes,
+    string Sha256);
+
+/// <summary>
+/// The declared file set, its source folder and the staging folder that must not exist yet.
+/// </summary>
+public sealed record DesktopBundlePreparationRequest(
+    string SourceRoot,
+    string IsolatedStagingDirectory,
+    DesktopBundlePlatform Platform,
+    DesktopBundleArchitecture Architecture,
+    IReadOnlyList<DesktopBundleFileSpec> Files);

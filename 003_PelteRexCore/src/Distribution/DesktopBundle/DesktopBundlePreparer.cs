@@ -262,12 +262,12 @@ public sealed partial class DesktopBundlePreparer
             files,
             DesktopBundleSupportedScope.DeclaredFileSetPathLengthHashOnly,
             DesktopBundleTrustState.NotVerified,
-            DeclaredDependencyManifestVerified: false,
-            PackageManifestArchitectureInspected: false,
-            RequiredFrameworkSatisfied: false,
-            AdministratorConfirmationGranted: false,
-            InstallStarted: true,
-            FallbackExecuted: false);
+            PackageFormatVerified: false,
+            PackageSignatureVerified: false,
+            PackageManifestArchitectureVerified: false,
+            DependencyGraphParsed: false,
+            RequiresExplicitInstallationConfirmation: true,
+            InstallationExecuted: false);
     }
 
     private static void VerifyFrozenFile(string path, DesktopBundlePlannedFile expected)
