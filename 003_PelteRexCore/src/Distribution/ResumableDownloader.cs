@@ -68,7 +68,7 @@ public sealed class ResumableDownloader(HttpClient http, IEnumerable<Uri> allowe
         var offset = File.Exists(part) ? new FileInfo(part).Length : 0;
         if (offset > request.ExpectedBytes)
             return Outcome(ResumableDownloadResult.Failed, "未完成文件超过签名长度，不能继续；请取消清理。", offset);
-        if (offset == request.ExpectedBytes) return await CompleteAsync(request, offset > 0, null, progress).ConfigureAwait(false);
+        if (offset > 0 && offset == request.ExpectedBytes) return await CompleteAsync(request, true, null, progress).ConfigureAwait(false);
 
         var now = DateTimeOffset.UtcNow;
         var total = request.DeadlineUtc is { } deadline && deadline - now < request.TotalTimeout ? deadline - now : request.TotalTimeout;
