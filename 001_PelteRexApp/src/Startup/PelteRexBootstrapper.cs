@@ -50,11 +50,11 @@ public static class PelteRexBootstrapper
         }
 
         // 目录先行：按冻结哈希装载模型目录与来源目录
-        CatalogStartupResult startup = CatalogStartup.Load(CatalogData.ResolveCatalogPath(), "c86e84af817e685e250791b62ba67b4516e77cd82244a050a6fc682a62a603a2");
+        CatalogStartupResult startup = CatalogStartup.Load(CatalogData.ResolveCatalogPath(), "54d2736ba9f0b792b43f63b05525a5fceccd5c524e093819f333421c80a06e5f");
         CatalogLoadResult load = startup.Load;
 
         string sourcePath = SourceDirectoryData.ResolveSourcePath();
-        SourceDirectoryLoadResult source = AgentSourceDirectory.Load(sourcePath, "5fbb06a5c0f78744ad4749614dd36eb1e38caa187b864c01213243c3a342335d");
+        SourceDirectoryLoadResult source = AgentSourceDirectory.Load(sourcePath, "1af962264e5ce263ed5d564775dfbf61b6f4d8c95efdc9dd8df657fa08b0b89e");
         if (source.Ok)
         {
             // Entries with a null candidate list count as zero, so the total can never throw on
@@ -66,7 +66,7 @@ public static class PelteRexBootstrapper
                 ["修订"] = source.Document.Revision,
                 ["条目数"] = source.Document.Entries.Count.ToString(),
                 ["入口数"] = candidateCount.ToString(),
-                ["哈希"] = "5fbb06a5c0f78744ad4749614dd36eb1e38caa187b864c01213243c3a342335d"
+                ["哈希"] = "1af962264e5ce263ed5d564775dfbf61b6f4d8c95efdc9dd8df657fa08b0b89e"
             });
         }
         else

@@ -17,7 +17,7 @@ public static class AgentSourceDirectory
     public const string FileName = "PELTEREX_AGENT_SOURCE_CANDIDATES_v1.json";
     public const string ExpectedRevision = "PELTEREX-SOURCES-20261003-01";
     public const string ExpectedSha256 =
-        "5fbb06a5c0f78744ad4749614dd36eb1e38caa187b864c01213243c3a342335d";
+        "1af962264e5ce263ed5d564775dfbf61b6f4d8c95efdc9dd8df657fa08b0b89e";
 
     /// <summary>
     /// 2 MiB is 2,097,152 bytes. Files up to and including this size are accepted.

@@ -337,94 +337,94 @@ public sealed class StagedValidationPlan
         new(
             ValidationStage.RealAgentDownload,
             "真实 Agent 下载",
-            RequiredConditions:
+            Requires:
                 "真实网络、冻结资产身份与签名/发布清单依据；下载来源与版本/架构许可均已冻结",
-            CurrentFixtureEvidence:
+            FixtureSpec:
                 "Mock 传输与目录绑定夹具已就绪（离线自测，不等于真实下载）；"
                 + "需要真实官方安装包与哈希依据",
-            CostNote: "按单个 Agent 单次下载估算；不预置额度，逐次申请",
-            Risk: "下载物被替换、来源变化、境内可达性未知"),
+            BudgetNote: "按单个 Agent 单次下载估算；不预置额度，逐次申请",
+            RiskNote: "下载物被替换、来源变化、境内可达性未知"),
         new(
             ValidationStage.RealAgentLaunch,
             "真实 Agent 启动",
-            RequiredConditions: "在本机安装并启动真实客户端；用户明确点击打开",
-            CurrentFixtureEvidence:
+            Requires: "在本机安装并启动真实客户端；用户明确点击打开",
+            FixtureSpec:
                 "打开闸门与文件身份夹具已就绪（离线自测）；需要真实安装器与 UAC 路径",
-            CostNote: "不产生服务费用",
-            Risk: "UAC 取消/失败、安装器行为与静默安装差异"),
+            BudgetNote: "不产生服务费用",
+            RiskNote: "UAC 取消/失败、安装器行为与静默安装差异"),
         new(
             ValidationStage.NativeConfigWrite,
             "原生配置写入",
-            RequiredConditions:
+            Requires:
                 "需要单独授权在真实目标上写入；目标版本字段/路径/格式已冻结并具备适配证据；写前权限检查通过",
-            CurrentFixtureEvidence:
+            FixtureSpec:
                 "离线事务核心 25 项用例与 11 类夹具已就绪（离线自测，不等于真实写入）；需要真实原生配置文件",
-            CostNote: "不产生服务费用",
-            Risk: "覆盖用户自定义项、外部冲突、明文限制"),
+            BudgetNote: "不产生服务费用",
+            RiskNote: "覆盖用户自定义项、外部冲突、明文限制"),
         new(
             ValidationStage.ConfigReadBack,
             "配置读回",
-            RequiredConditions: "需要单独授权读取真实目标文件；原生格式保真校验与 ACL 复核",
-            CurrentFixtureEvidence: "读回校验与保真校验接口已就绪；需要真实文件",
-            CostNote: "不产生服务费用",
-            Risk: "格式丢注释、编码差异、权限被继承修改"),
+            Requires: "需要单独授权读取真实目标文件；原生格式保真校验与 ACL 复核",
+            FixtureSpec: "读回校验与保真校验接口已就绪；需要真实文件",
+            BudgetNote: "不产生服务费用",
+            RiskNote: "格式丢注释、编码差异、权限被继承修改"),
         new(
             ValidationStage.AgentLoad,
             "Agent 加载配置",
-            RequiredConditions:
+            Requires:
                 "需要单独授权启动真实客户端并观察运行态；目标版本对应的重启或热加载行为已知",
-            CurrentFixtureEvidence: "三层状态分离已实现；需要真实运行态观测",
-            CostNote: "不产生服务费用",
-            Risk: "误把写入当已加载、优先级覆盖导致配置未生效"),
+            FixtureSpec: "三层状态分离已实现；需要真实运行态观测",
+            BudgetNote: "不产生服务费用",
+            RiskNote: "误把写入当已加载、优先级覆盖导致配置未生效"),
         new(
             ValidationStage.UserEnteredKey,
             "用户主动输入 Key",
-            RequiredConditions: "由用户本人输入或明确授权导入；预算与额度由用户与 Alpha 官网承担",
-            CurrentFixtureEvidence: "脱敏、掩码与泄漏扫描均已就绪（离线自测）；需要一次真实输入",
-            CostNote: "按用户自备额度；DS 不代扣、不托管",
-            Risk: "密钥泄漏、日志/诊断残留、明文限制披露不足"),
+            Requires: "由用户本人输入或明确授权导入；预算与额度由用户与 Alpha 官网承担",
+            FixtureSpec: "脱敏、掩码与泄漏扫描均已就绪（离线自测）；需要一次真实输入",
+            BudgetNote: "按用户自备额度；DS 不代扣、不托管",
+            RiskNote: "密钥泄漏、日志/诊断残留、明文限制披露不足"),
         new(
             ValidationStage.AlphaEntryCheck,
             "Alpha 注册/充值入口核对",
-            RequiredConditions: "单独授权访问 Alpha 页面；只核对两个入口与链接参数",
-            CurrentFixtureEvidence: "入口清单与 aff=<AFFILIATE_ID> 校验已实现；需要授权访问",
-            CostNote: "不产生扣费（只核对入口，不充值）",
-            Risk: "误增第三个入口、代登录、读取 Cookie"),
+            Requires: "单独授权访问 Alpha 页面；只核对两个入口与链接参数",
+            FixtureSpec: "入口清单与 aff=<AFFILIATE_ID> 校验已实现；需要授权访问",
+            BudgetNote: "不产生扣费（只核对入口，不充值）",
+            RiskNote: "误增第三个入口、代登录、读取 Cookie"),
         new(
             ValidationStage.RealModelRequest,
             "真实模型请求",
-            RequiredConditions: "授权 Key、固定 Agent 与版本、明确预算；由目标 Agent 自己发起请求",
-            CurrentFixtureEvidence: "假服务夹具已就绪（离线自测）；真实请求不能由夹具替代",
-            CostNote: "需明确单次/总量预算上限与停止条件",
-            Risk: "把夹具成功当真实成功、额度消耗、被服务方风控"),
+            Requires: "授权 Key、固定 Agent 与版本、明确预算；由目标 Agent 自己发起请求",
+            FixtureSpec: "假服务夹具已就绪（离线自测）；真实请求不能由夹具替代",
+            BudgetNote: "需明确单次/总量预算上限与停止条件",
+            RiskNote: "把夹具成功当真实成功、额度消耗、被服务方风控"),
         new(
             ValidationStage.UsbRemoval,
             "拔盘行为",
-            RequiredConditions: "真实销售/授权 U 盘与原始制盘方案",
-            CurrentFixtureEvidence: "身份门槛与恢复授权策略已实现；需要真实介质",
-            CostNote: "需要采购或提供一枚授权盘",
-            Risk: "身份误判、写入中断、误删用户配置"),
+            Requires: "真实销售/授权 U 盘与原始制盘方案",
+            FixtureSpec: "身份门槛与恢复授权策略已实现；需要真实介质",
+            BudgetNote: "需要采购或提供一枚授权盘",
+            RiskNote: "身份误判、写入中断、误删用户配置"),
         new(
             ValidationStage.IndependentRunAfterRemoval,
             "脱盘后 Agent 独立运行",
-            RequiredConditions: "需要单独授权的真实介质与运行环境；已配置 Agent + 关闭 PelteRex 与拔出 U 盘",
-            CurrentFixtureEvidence: "无 PelteRex 进程依赖已由架构保证；需要真实运行验证",
-            CostNote: "不产生额外费用",
-            Risk: "残留代理依赖、配置路径指向 U 盘"),
+            Requires: "需要单独授权的真实介质与运行环境；已配置 Agent + 关闭 PelteRex 与拔出 U 盘",
+            FixtureSpec: "无 PelteRex 进程依赖已由架构保证；需要真实运行验证",
+            BudgetNote: "不产生额外费用",
+            RiskNote: "残留代理依赖、配置路径指向 U 盘"),
         new(
             ValidationStage.CopyDiskAndImage,
             "复制盘与异介质映像测试",
-            RequiredConditions:
+            Requires:
                 "需要单独授权并提供第二枚物理介质；复制工具与映像恢复到另一介质",
-            CurrentFixtureEvidence: "拒绝判定已实现；需要真实复制与映像",
-            CostNote: "需要第二枚介质与制盘工具",
-            Risk: "高级主控克隆风险、误把复制件当原盘"),
+            FixtureSpec: "拒绝判定已实现；需要真实复制与映像",
+            BudgetNote: "需要第二枚介质与制盘工具",
+            RiskNote: "高级主控克隆风险、误把复制件当原盘"),
         new(
             ValidationStage.MainlandNoVpn,
             "中国境内无 VPN 分阶段测试",
-            RequiredConditions: "需要单独授权的境内网络环境；目标 Agent 与版本、境内无 VPN",
-            CurrentFixtureEvidence: "可达性记录字段已就绪；需要真实网络分阶段实测",
-            CostNote: "按阶段逐一申请网络时间窗",
-            Risk: "把网页可达当下载/登录/请求成功、地区资格误判")
+            Requires: "需要单独授权的境内网络环境；目标 Agent 与版本、境内无 VPN",
+            FixtureSpec: "可达性记录字段已就绪；需要真实网络分阶段实测",
+            BudgetNote: "按阶段逐一申请网络时间窗",
+            RiskNote: "把网页可达当下载/登录/请求成功、地区资格误判")
     ];
 }
