@@ -100,7 +100,7 @@ public sealed class ConfigTransactionEngine
                 continue;
             }
             var confirmable = _journal.IsConfirmable(record);
-            var decision = RecoveryAuthorizationPolicy.Decide(identity, isUnfinishedTransaction: true, liveSessionConfirmedOriginalMedia: liveSessionConfirmedOriginalMedia);
+            var decision = RecoveryAuthorizationPolicy.Decide(identity, hasOpenTransaction: true, liveSessionConfirmedOriginalMedia: liveSessionConfirmedOriginalMedia);
             // A record that can't be confirmed keeps its policy decision, but its note tells the
             // user not to write to its targets.
             var note = confirmable
@@ -302,10 +302,10 @@ public sealed class ConfigTransactionEngine
             // On failure the record stays Prepared, which IsOpen counts as open. These targets
             // stay blocked for new applies until the record is restored or safely abandoned, even
             // though no target was changed.
-            if (!backup.Stored)
+            if (!backup.Passed)
             {
                 return new ConfigApplyResult(ApplyOutcomeKind.Failed, transactionId, [],
-                    "写入前备份失败：" + backup.Reason + " 目标未改动。", TransactionPhase.Prepared);
+                    "写入前备份失败：" + backup.ChineseMessage + " 目标未改动。", TransactionPhase.Prepared);
             }
         }
 
@@ -429,7 +429,7 @@ public sealed class ConfigTransactionEngine
         // aggregator disagrees, the journal is set back to Applying and nothing is reported as
         // written.
         var committed = record.WithPhase(TransactionPhase.Committed, finalReadBackPassed: true);
-        var aggregate = TransactionAggregator.Aggregate(committed, readBackOutcomes, finalReadBackAttempted: true);
+        var aggregate = TransactionAggregator.Aggregate(committed, readBackOutcomes, journalConfirmable: true);
         if (aggregate.Phase != TransactionPhase.Committed)
         {
             TrySave(record.WithPhase(TransactionPhase.Applying), out _);
@@ -603,10 +603,10 @@ public sealed class ConfigTransactionEngine
 
             // 当前内容匹配本事务的输出：读取并校验备份，再恢复。
             var verify = _materials.VerifyBackup(file.BackupRelativePath ?? string.Empty, file.OriginalSha256, record.ContainsSecret);
-            if (!verify.Ok)
+            if (!verify.Verified)
             {
                 pending.Add(file.BackupRelativePath ?? "(未记录备份路径)");
-                outcomes.Add(new JournalFileOutcome(file.Path, FileState.Unknown, currentHash, "备份校验失败：" + verify.Reason));
+                outcomes.Add(new JournalFileOutcome(file.Path, FileState.Unknown, currentHash, "备份校验失败：" + verify.ChineseMessage));
                 continue;
             }
 
@@ -694,7 +694,7 @@ public sealed class ConfigTransactionEngine
         // If the first save failed, the aggregator sees RestoreRecordDurable as false. The final
         // phase is then not saved at all.
         var finalRecord = recordSaved ? durableRecord : durableRecord with { RestoreRecordDurable = false };
-        var aggregate = TransactionAggregator.Aggregate(finalRecord, outcomes, finalReadBackAttempted: true);
+        var aggregate = TransactionAggregator.Aggregate(finalRecord, outcomes, journalConfirmable: true);
         var phase = bookkeepingComplete ? aggregate.Phase : TransactionPhase.RecoveryRequired;
         if (recordSaved)
         {
@@ -832,9 +832,9 @@ public sealed class ConfigTransactionEngine
         foreach (var file in record.Files.Where(file => file.BackupRelativePath is not null))
         {
             var verify = _materials.VerifyBackup(file.BackupRelativePath!, file.OriginalSha256, record.ContainsSecret);
-            if (!verify.Ok)
+            if (!verify.Verified)
             {
-                return new SafeAbandonResult(false, verify.Reason,
+                return new SafeAbandonResult(false, verify.ChineseMessage,
                     [],
                     [file.BackupRelativePath!]);
             }

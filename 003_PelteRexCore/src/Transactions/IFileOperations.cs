@@ -28,12 +28,10 @@ public sealed class RealFileOperations : IFileOperations
     public void WriteAllBytes(string path, byte[] bytes) => File.WriteAllBytes(path, bytes);
     public void WriteSecretFile(string path, byte[] bytes)
     {
-        if (!OperatingSystem.IsWindows()) throw new PlatformNotSupportedException("Secure secret creation requires Windows NTFS.");
         WindowsPrivateFile.WriteNew(path, bytes);
     }
     public void VerifySecretFileProtection(string path)
     {
-        if (!OperatingSystem.IsWindows()) throw new PlatformNotSupportedException("Secret protection verification requires Windows NTFS.");
         WindowsPrivateFile.Verify(path);
     }
     public void EnsureDirectory(string path) => Directory.CreateDirectory(path);

@@ -11,7 +11,7 @@ namespace PelteRex.Core.Transactions;
 public sealed record AggregateResult(TransactionPhase Phase,string ChineseText,IReadOnlyList<JournalFileOutcome> Conflicts,bool MayReportConfigWritten,bool MayReportConfigRestored)
 {
     public IReadOnlyList<JournalFileOutcome> UncertainFiles { get; init; } = Array.Empty<JournalFileOutcome>();
-    public string PhaseText => Phase switch { TransactionPhase.Prepared => "已准备（PREPARED）",TransactionPhase.Applying => "写入中（APPLYING）",TransactionPhase.Committed => "已提交（COMMITTED）",TransactionPhase.RecoveryRequired => "需要恢复（RECOVERY_REQUIRED）",TransactionPhase.PartialConflict => "部分冲突（PARTIAL_CONFLICT）",TransactionPhase.ConfigRestored => "已恢复（CONFIG_RESTORED）",_ => "已取消（CANCELLED）"};
+    public string PhaseText => Phase switch { TransactionPhase.Prepared => "已准备（PREPARED）",TransactionPhase.Applying => "写入中（APPLYING）",TransactionPhase.Committed => "已提交（COMMITTED）",TransactionPhase.RecoveryRequired => "需要恢复（RECOVERY_REQUIRED）",TransactionPhase.PartialConflict => "部分冲突（PARTIAL_CONFLICT）",TransactionPhase.ConfigRestored => "已恢复（CONFIG_RESTORED）",TransactionPhase.UserActionRequired => "需要用户处理（USER_ACTION_REQUIRED）",_ => "已取消（CANCELLED）"};
 }
 
 public static class TransactionAggregator
@@ -36,7 +36,7 @@ public static class TransactionAggregator
         if(record.Direction==TransactionDirection.Restore)
         {
             // An empty file list passes All, so durability alone then decides completion.
-            bool allRestored=files.All(file=>file.State is FileState.RestoredVerified or FileState.NoChangeNeeded);
+            bool allRestored=files.All(file=>file.State is FileState.RestoredVerified or FileState.BaselineVerified or FileState.NoChangeNeeded);
             if(allRestored&&record.RestoreRecordDurable)return new AggregateResult(TransactionPhase.ConfigRestored,"全部受管目标已验证回到基线字节或 ABSENT，且恢复记录已持久化：CONFIG_RESTORED。",conflicts,false,true);
             // Fully restored but not yet durable keeps the journal's own phase instead of
             // advancing.
