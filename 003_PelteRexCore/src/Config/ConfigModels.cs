@@ -15,7 +15,7 @@ public sealed record ConfigPreview(
     IReadOnlyList<ConfigFieldChange> Changes,
     string ChineseSummary,
     bool RequiresPlaintextDisclosure,
-    string PlaintextDisclosureText,
+    string? PlaintextDisclosureText,
     IReadOnlyList<string> Warnings,
     bool Blocked = false,
     string BlockReason = "")

@@ -1,3 +1,5 @@
+using System.Text;
+using System.Text.Encodings.Web;
 using System.Text.Json;
 
 namespace PelteRex.Core.Config;
@@ -128,6 +130,121 @@ public static class PreservingConfigEditor
         }
 
         return EditResult.Success(string.Join('\n', updated), appliedPaths);
+    }
+
+    /// <summary>
+    /// JSON 编辑：严格解析（拒绝注释、尾随逗号与重复键），把每个点式路径上已有的标量值改写为 JSON 字符串；
+    /// 只替换命中值的字节，其他字段、缩进与换行原样保留。任一编辑失败则整批不改。
+    /// </summary>
+    public static EditResult ApplyJson(string original, IReadOnlyList<FieldEdit> edits)
+    {
+        ArgumentNullException.ThrowIfNull(edits);
+
+        if (string.IsNullOrWhiteSpace(original))
+        {
+            return EditResult.Failure(original ?? string.Empty, "配置内容为空。");
+        }
+
+        if (edits.Count == 0)
+        {
+            return EditResult.Failure(original, "没有字段编辑。");
+        }
+
+        var errors = ValidateEdits(edits);
+        if (errors.Count > 0)
+        {
+            return EditResult.Failure(original, string.Join("；", errors));
+        }
+
+        try
+        {
+            using var document = JsonDocument.Parse(original);
+            if (document.RootElement.ValueKind != JsonValueKind.Object)
+            {
+                return EditResult.Failure(original, "JSON 根节点不是对象。");
+            }
+
+            foreach (var edit in edits)
+            {
+                var element = document.RootElement;
+                foreach (var segment in edit.Path.Split('.'))
+                {
+                    if (element.ValueKind != JsonValueKind.Object)
+                    {
+                        return EditResult.Failure(original, $"字段路径经过非对象节点：{edit.Path}。");
+                    }
+
+                    if (!element.TryGetProperty(segment, out element))
+                    {
+                        return EditResult.Failure(original, $"未找到字段：{edit.Path}。");
+                    }
+                }
+
+                if (element.ValueKind is JsonValueKind.Object or JsonValueKind.Array)
+                {
+                    return EditResult.Failure(original, $"字段不是标量值，拒绝整体覆盖：{edit.Path}。");
+                }
+            }
+        }
+        catch (JsonException error)
+        {
+            return EditResult.Failure(original, $"配置不是严格 JSON，拒绝编辑：{error.Message}");
+        }
+
+        var duplicatePath = FindDuplicatePropertyPath(original);
+        if (duplicatePath is not null)
+        {
+            return EditResult.Failure(original, $"JSON 含重复键 {duplicatePath}：无法确定目标程序读取哪一个，拒绝编辑。");
+        }
+
+        var bytes = Encoding.UTF8.GetBytes(original);
+        var targets = edits.ToDictionary(edit => edit.Path, edit => edit.NewValue, StringComparer.Ordinal);
+        var spans = new List<(int Start, int End, string Value)>();
+        var reader = new Utf8JsonReader(bytes);
+        reader.Read();
+        CollectValueSpans(ref reader, string.Empty, targets, spans);
+
+        // Spliced back to front so earlier offsets stay valid; bytes outside the spans are copied
+        // unchanged.
+        var updated = new List<byte>(bytes);
+        foreach (var (start, end, value) in spans.OrderByDescending(span => span.Start))
+        {
+            var encoded = Encoding.UTF8.GetBytes(
+                "\"" + JsonEncodedText.Encode(value, JavaScriptEncoder.UnsafeRelaxedJsonEscaping) + "\"");
+            updated.RemoveRange(start, end - start);
+            updated.InsertRange(start, encoded);
+        }
+
+        return EditResult.Success(Encoding.UTF8.GetString(updated.ToArray()), edits.Select(edit => edit.Path).ToList());
+    }
+
+    /// <summary>
+    /// Walks one object whose StartObject token the reader is on, recording the byte span of every
+    /// scalar value whose dotted path is a target. Arrays are skipped: no target runs through one.
+    /// </summary>
+    private static void CollectValueSpans(
+        ref Utf8JsonReader reader,
+        string prefix,
+        IReadOnlyDictionary<string, string> targets,
+        List<(int Start, int End, string Value)> spans)
+    {
+        while (reader.Read() && reader.TokenType == JsonTokenType.PropertyName)
+        {
+            var path = prefix.Length == 0 ? reader.GetString()! : prefix + "." + reader.GetString();
+            reader.Read();
+            if (reader.TokenType == JsonTokenType.StartObject)
+            {
+                CollectValueSpans(ref reader, path, targets, spans);
+            }
+            else if (reader.TokenType == JsonTokenType.StartArray)
+            {
+                reader.Skip();
+            }
+            else if (targets.TryGetValue(path, out var value))
+            {
+                spans.Add(((int)reader.TokenStartIndex, (int)reader.BytesConsumed, value));
+            }
+        }
     }
 
     private static string? FindDuplicatePropertyPath(string json)

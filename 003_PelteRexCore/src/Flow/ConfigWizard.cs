@@ -247,10 +247,10 @@ public sealed class ConfigWizard
             _preview.AdapterId,
             writes,
             CurrentIdentity(),
-            UserConfirmedWrite: true,
-            ChineseUserSummary: _preview.ChineseSummary,
-            LiveSchemaValidator: null,
-            LiveIdentityRecheck: CurrentIdentity);
+            ContainsSecret: true,
+            ChineseSummary: _preview.ChineseSummary,
+            Validator: null,
+            IdentityRecheck: CurrentIdentity);
         var result = _engine.Apply(request);
         // The transaction id is kept even when the write fails, so Restore can still target a
         // partial transaction.
@@ -293,11 +293,11 @@ public sealed class ConfigWizard
         if (_engine is null || _transactionId is null)
             return Block(WizardStep.Blocked, "没有可恢复的事务", "尚未成功写入，或缺少事务引擎：没有可恢复的内容。", ["没有已提交的事务。"], "恢复被拒绝。");
 
-        // Passing true is valid because the explicit confirmation was checked above.
+        // Passing true is valid because a recorded transaction id was checked above.
         var decision = RecoveryAuthorizationPolicy.Decide(
             CurrentIdentity(),
-            userConfirmedRestore: true,
-            liveConfirmedOriginal: _liveConfirmedOriginal);
+            hasOpenTransaction: true,
+            liveSessionConfirmedOriginalMedia: _liveConfirmedOriginal);
         var result = _engine.Restore(_transactionId, decision);
         _lastOutcome = result.Kind;
         _lastMessage = result.ChineseMessage;
@@ -370,9 +370,9 @@ public sealed class ConfigWizard
         // In Mock mode without a delegate the constructor identity is reused. In production it
         // becomes Ambiguous. Only I/O and access errors are turned into a read-only identity; any
         // other exception propagates.
-        try { current = _identityRecheck?.Invoke() ?? (_mockMode ? _identity : new MediaIdentityResult(MediaIdentityOutcome.Ambiguous, "NOT_RECHECKED", "当前介质身份尚未复核。")); }
+        try { current = _identityRecheck?.Invoke() ?? (_mockMode ? _identity : new MediaIdentityResult(MediaIdentityOutcome.Ambiguous, "NOT_RECHECKED", "当前介质身份尚未复核。", DateTimeOffset.Now.ToString("yyyy-MM-dd"))); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        { current = new MediaIdentityResult(MediaIdentityOutcome.Ambiguous, "RECHECK_FAILED", "当前介质复核失败，保持只读。"); }
+        { current = new MediaIdentityResult(MediaIdentityOutcome.Ambiguous, "RECHECK_FAILED", "当前介质复核失败，保持只读。", DateTimeOffset.Now.ToString("yyyy-MM-dd")); }
         if (current.IsAuthorizedMedia) _liveConfirmedOriginal = true;
         return current;
     }
@@ -401,15 +401,15 @@ public sealed class ConfigWizard
             body,
             nextSteps,
             blockedReasons,
-            MockActive: _mockMode,
+            MockMode: _mockMode,
             ModeLabel: ModeLabel,
             TransactionId: transactionId,
             Preview: _preview,
             LastOutcome: _lastOutcome,
             LastMessage: lastMessage,
-            CanPreview: step == WizardStep.TargetSelected,
-            CanApply: step == WizardStep.DraftReady,
-            CanConfirmApply: step == WizardStep.PreviewReady,
+            CanImportKey: step == WizardStep.TargetSelected,
+            CanPreview: step == WizardStep.DraftReady,
+            CanApply: step == WizardStep.PreviewReady,
             CanRestore: (_committed || _recoveryRequired) && transactionId is not null,
             CanCancel: !(_committed || _recoveryRequired || step is WizardStep.Blocked or WizardStep.Cancelled));
         return State;

@@ -1,7 +1,4 @@
-using PelteRex.Core.Adapters;
 using PelteRex.Core.Media;
-using PelteRex.Core.Safety;
-using PelteRex.Core.Writers;
 
 namespace PelteRex.Core.Flow;
 

@@ -1,5 +1,3 @@
-using PelteRex.Core.Adapters;
-using PelteRex.Core.Services;
 using PelteRex.Core.Status;
 
 namespace PelteRex.Core.Flow;

@@ -353,7 +353,7 @@ public sealed class NoviceFlow
                 return layer with
                 {
                     Achieved = result.IsConfigWritten,
-                    Evidence = result.IsConfigWritten ? EvidenceKind.FIXTURE_TARGET : EvidenceKind.NONE,
+                    Evidence = result.IsConfigWritten ? EvidenceKind.FixtureTarget : EvidenceKind.None,
                     EvidenceReference = result.IsConfigWritten ? result.TransactionId : null,
                     ChineseText = result.IsConfigWritten
                         ? "已写入并读回校验，提交记录已持久化（本阶段为夹具目标）。"

@@ -75,7 +75,7 @@ public sealed class OfflineMockTarget : IDisposable
         var root = Path.GetFullPath(rootDirectory);
         // The root is inspected before it is created, so a root the guard refuses is never made on
         // disk.
-        var presence = guard.Inspect(root, parentDiskPath: null);
+        var presence = guard.Inspect(root, expectedRoot: null);
         if (!presence.Ok)
         {
             throw new InvalidOperationException($"离线 Mock 目标初始化被拒绝：{presence.ChineseMessage}");
@@ -84,7 +84,7 @@ public sealed class OfflineMockTarget : IDisposable
         var configPath = Path.Combine(root, "mock-agent.config.json");
         // The config path is checked against the now existing root before any byte is written. A
         // refusal here still leaves the directory in place.
-        var written = guard.Inspect(configPath, parentDiskPath: root);
+        var written = guard.Inspect(configPath, expectedRoot: root);
         if (!written.Ok)
         {
             throw new InvalidOperationException($"离线 Mock 目标初始化被拒绝：{written.ChineseMessage}");
@@ -106,12 +106,12 @@ public sealed class OfflineMockTarget : IDisposable
         // This runs again on each write plan instead of relying on Create, since the directory may
         // have changed on disk. It keeps Create's order: the root alone first, then the config
         // file under it.
-        var root = _pathGuard.Inspect(_root, parentDiskPath: null);
+        var root = _pathGuard.Inspect(_root, expectedRoot: null);
         if (!root.Ok)
         {
             throw new InvalidOperationException($"离线 Mock 写入被拒绝：{root.ChineseMessage}");
         }
-        var config = _pathGuard.Inspect(ConfigPath, parentDiskPath: _root);
+        var config = _pathGuard.Inspect(ConfigPath, expectedRoot: _root);
         if (!config.Ok)
         {
             throw new InvalidOperationException($"离线 Mock 写入被拒绝：{config.ChineseMessage}");
@@ -149,15 +149,15 @@ public sealed class OfflineMockTarget : IDisposable
         // case. A preview of some other file therefore yields no write here.
         var target = preview.Targets.Single(item => string.Equals(item.Path, ConfigPath, StringComparison.OrdinalIgnoreCase));
         // The baseline hash comes from the preview, not from a fresh read, so the plan describes
-        // the file as previewed. AfterSha256 hashes exactly the Content bytes.
+        // the file as previewed. ExpectedNewSha256 hashes exactly the NewContent bytes.
         return
         [
             new PlannedFileWrite(
                 ConfigPath,
-                CreateNew: !target.ExistedBefore,
-                ExpectedBaselineSha256: target.BaselineSha256,
-                Content: Encoding.UTF8.GetBytes(content),
-                AfterSha256: Sha256OfText(content),
+                OriginallyAbsent: !target.ExistedBefore,
+                BaselineSha256: target.BaselineSha256,
+                NewContent: Encoding.UTF8.GetBytes(content),
+                ExpectedNewSha256: Sha256OfText(content),
                 Scope: "User"),
         ];
     }
@@ -207,7 +207,7 @@ public sealed class OfflineMockTarget : IDisposable
             _root = Path.GetFullPath(root);
         }
 
-        public PermissionAssessment Assess(string targetPath, bool willContainSecret)
+        public PermissionAssessment Assess(string targetPath, bool requireUserOnly)
         {
             // Any target outside the disposable root is reported as not writable.
             if (!IsInsideRoot(_root, targetPath))
@@ -215,9 +215,9 @@ public sealed class OfflineMockTarget : IDisposable
                 return new PermissionAssessment(false, false, "离线夹具权限守卫：目标不在可丢弃目录内，已失败关闭。");
             }
             return new PermissionAssessment(
-                PathWritable: true,
-                RequiresElevation: false,
-                ChineseDetail: "离线夹具权限守卫：目标位于可丢弃目录内，且该目录只含假 Key 与夹具配置（不代表真实 ACL 结论）。");
+                Ok: true,
+                RepairRequired: false,
+                ChineseMessage: "离线夹具权限守卫：目标位于可丢弃目录内，且该目录只含假 Key 与夹具配置（不代表真实 ACL 结论）。");
         }
     }
 
@@ -227,17 +227,17 @@ public sealed class OfflineMockTarget : IDisposable
 
         public AdapterBinding Binding { get; } = new(
             AdapterId: "fixture.offline-mock.v1",
-            TargetAgentId: "fixture.offline-mock",
-            TargetFamily: "mock",
-            MinVersion: "0.0.0",
-            MaxVersion: "0.0.0",
-            PlatformScope: "any",
+            ProductId: "fixture.offline-mock",
+            ProductBranch: "mock",
+            VersionMinimum: "0.0.0",
+            VersionMaximum: "0.0.0",
+            WindowsArchitecture: "any",
             Scope: ConfigScope.User,
-            Format: "JSON",
+            NativeFormat: "JSON",
             OwnedFields: ["baseUrl", "apiKey"],
-            ForeignFields: ["provider"],
+            PreservedAreas: ["provider"],
             Restart: RestartRequirement.Unknown,
-            OfficialNotes: "未核实（离线夹具）",
+            OfficialSourceDate: "未核实（离线夹具）",
             EvidenceStatus: AdapterEvidenceStatus.Unverified);
 
         internal OfflineMockAdapter(OfflineMockTarget target)
@@ -303,11 +303,11 @@ public sealed class OfflineMockTarget : IDisposable
                         ConfigScope.User),
                 ],
                 Changes: changes,
-                SummaryChinese: $"离线 Mock：将把 baseUrl 与 apiKey 写入 {_target.ConfigPath}（秘密只显示掩码）。",
-                UsesUserSecret: true,
-                PlaintextDisclosure: "必须明文时如实说明：目标原生配置以明文保存该 Key，任何能读取该文件的程序都能看到它；PelteRex 不声称已加密。",
+                ChineseSummary: $"离线 Mock：将把 baseUrl 与 apiKey 写入 {_target.ConfigPath}（秘密只显示掩码）。",
+                RequiresPlaintextDisclosure: true,
+                PlaintextDisclosureText: "必须明文时如实说明：目标原生配置以明文保存该 Key，任何能读取该文件的程序都能看到它；PelteRex 不声称已加密。",
                 Warnings: ["离线 Mock 模式：该文件位于可丢弃目录，写入结果不代表任何真实 Agent 可用。"],
-                DraftIsItemComplete: false,
+                Blocked: false,
                 string.Empty));
         }
 

@@ -41,7 +41,7 @@ public sealed class StartupRecoverySession
             // The identity is rechecked on every scan, not cached at construction.
             return _engine.ScanOnStartup(
                 _identityRecheck(),
-                scanAvailable: false);
+                liveSessionConfirmedOriginalMedia: false);
         }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException)
         {
@@ -52,12 +52,12 @@ public sealed class StartupRecoverySession
                     TransactionPhase.RecoveryRequired,
                     new RecoveryDecision(
                         RecoveryMode.ReadOnlyRecoveryRequired,
-                        AllowWrite: false,
-                        AllowDeleteAddition: false,
-                        AllowRollback: false,
-                        MutationAuthorized: false,
-                        TriggersCompatibilityRehearsal: false,
-                        TargetReason: "JOURNAL_UNCONFIRMABLE",
+                        MayWriteRecovery: false,
+                        MaySafeAbandon: false,
+                        MayCloseTransaction: false,
+                        MayResumeApply: false,
+                        MayModifyCommittedTargets: false,
+                        ReasonCode: "JOURNAL_UNCONFIRMABLE",
                         ChineseMessage: "持久事务日志不可确认，保持只读并保留材料。"),
                     [],
                     "持久事务日志不可确认，全部新写入与清理已阻断。"),
@@ -95,7 +95,7 @@ public sealed class StartupRecoverySession
                 "日志不可确认，未执行恢复或清理。", []);
         }
 
-        var decision = RecoveryAuthorizationPolicy.Decide(identity, identityEvidenceConsistent: true, userConfirmed: false);
+        var decision = RecoveryAuthorizationPolicy.Decide(identity, hasOpenTransaction: true, liveSessionConfirmedOriginalMedia: false);
         if (!userConfirmed)
         {
             return new ConfigRestoreResult(
@@ -108,7 +108,7 @@ public sealed class StartupRecoverySession
 
         // A fresh scan just before restoring means only an ID still listed as unfinished is passed
         // on. A stale or unknown ID writes nothing.
-        var scan = _engine.ScanOnStartup(identity, scanAvailable: false);
+        var scan = _engine.ScanOnStartup(identity, liveSessionConfirmedOriginalMedia: false);
         if (!scan.Any(item => item.TransactionId == transactionId))
         {
             return new ConfigRestoreResult(

@@ -191,9 +191,9 @@ public sealed class OpenCodeDesktopImportAdapter : INativeConfigAdapter, IDispos
         cancellationToken.ThrowIfCancellationRequested();
         if (_mode != OpenCodeDesktopAdapterMode.IsolatedFixture)
             return Task.FromResult(new RestoreOutcome(ApplyOutcomeKind.NotImplementedBlocked, transactionId, TransactionPhase.RecoveryRequired, Array.Empty<JournalFileOutcome>(), "生产适配器未获 VerifiedForWrite，不执行恢复或写入。"));
-        // In fixture mode restore is always requested as authorized with the volume assumed
-        // available.
-        var authorization = RecoveryAuthorizationPolicy.Decide(_fixtureIdentity!(), expectedVolumeAvailable: true, restoreAuthorized: true);
+        // In fixture mode restore is always requested for an open transaction, with the live
+        // session counted as having confirmed the original media.
+        var authorization = RecoveryAuthorizationPolicy.Decide(_fixtureIdentity!(), hasOpenTransaction: true, liveSessionConfirmedOriginalMedia: true);
         var restore = _transactions.Restore(transactionId, authorization);
         return Task.FromResult(new RestoreOutcome(restore.Kind, restore.TransactionId, restore.AggregatePhase, restore.Files, restore.ChineseMessage));
     }
