@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.Diagnostics;
+using PelteRex.Core.Branding;
 
 namespace PelteRex.App.Alpha;
 
@@ -19,8 +20,8 @@ internal sealed class AlphaBrowserLauncher
     {
         // Exact ordinal match: a different case, a trailing slash or any extra query text is
         // refused.
-        if (url != "https://alpha.partner.example/register?aff=example" &&
-            url != "https://alpha.partner.example/console/topup")
+        if (url != AlphaEntries.RegisterUrl &&
+            url != AlphaEntries.TopUpUrl)
         {
             return false;
         }

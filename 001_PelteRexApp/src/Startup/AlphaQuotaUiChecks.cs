@@ -200,7 +200,7 @@ internal static class AlphaQuotaUiChecks
         KeyBox(panel).Password = FakeKey;
         await panel.RefreshAsync();
         var state = panel.CaptureUiState();
-        Add(checks, "S10-ALPHA-UI-09", handler.Calls == 1 && handler.LastUri == "https://alpha.duoyuanx.net/api/usage/token/"
+        Add(checks, "S10-ALPHA-UI-09", handler.Calls == 1 && handler.LastUri == AlphaQuotaClient.UsageEndpoint
             && handler.LastAuthScheme == "Bearer" && handler.LastAuthValue == FakeKey && state.Quota == "123.45" && state.QuotaState.Contains("非账号余额", StringComparison.Ordinal)
             && !state.HasKey && !state.RefreshEnabled && state.PlaintextLength == 0 && !state.Status.Contains(FakeKey, StringComparison.Ordinal)
             && AccountDetail(panel).Contains("尚未查询", StringComparison.Ordinal),
@@ -436,7 +436,7 @@ internal static class AlphaQuotaUiChecks
             Calls++;
             // Only an exact match on the status URI counts as the status request; any other URI is
             // treated as the self request.
-            var status = request.RequestUri?.AbsoluteUri == "https://alpha.duoyuanx.net/api/status";
+            var status = request.RequestUri?.AbsoluteUri == AlphaAccountClient.StatusEndpoint;
             if (status)
             {
                 StatusAuthorization = request.Headers.Authorization?.Parameter;
@@ -463,7 +463,7 @@ internal static class AlphaQuotaUiChecks
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
             Calls++;
-            if (request.RequestUri?.AbsoluteUri == "https://alpha.duoyuanx.net/api/status")
+            if (request.RequestUri?.AbsoluteUri == AlphaAccountClient.StatusEndpoint)
             {
                 return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK)
                 {

@@ -6,6 +6,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Threading;
 using PelteRex.App.Alpha;
 using PelteRex.App.Updates;
+using PelteRex.Core.Branding;
 
 namespace PelteRex.App.Startup;
 
@@ -64,10 +65,10 @@ internal static class BeginnerUiChecks
         {
             ((Button)alphaWindow.FindName("CopyRegisterButton")).RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             ((Button)alphaWindow.FindName("CopyTopUpButton")).RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
-            Check("S10-GUIDE-UI-07", launches.Count == 2 && launches[0].FileName == "https://alpha.quota-portal.example/register?aff=REF01" && launches[1].FileName == "https://alpha.quota-portal.example/console/topup" && launches.All(x => x.UseShellExecute), "实际按钮调用默认浏览器契约，夹具不打开外网不复制剪贴板。");
+            Check("S10-GUIDE-UI-07", launches.Count == 2 && launches[0].FileName == AlphaEntries.RegisterUrl && launches[1].FileName == AlphaEntries.TopUpUrl && launches.All(x => x.UseShellExecute), "实际按钮调用默认浏览器契约，夹具不打开外网不复制剪贴板。");
             // Extra query text on an allowed link is refused; the count staying at 2 shows refused
             // links never reach the launcher.
-            Check("S10-GUIDE-UI-08", !launcher.TryOpen("https://example.invalid/") && !launcher.TryOpen("https://alpha.quota-portal.example/console/topup?extra=fixture") && launches.Count == 2, "固定两入口以外的URL和附加参数被拒绝。");
+            Check("S10-GUIDE-UI-08", !launcher.TryOpen("https://example.invalid/") && !launcher.TryOpen(AlphaEntries.TopUpUrl + "?extra=fixture") && launches.Count == 2, "固定两入口以外的URL和附加参数被拒绝。");
         }
         finally { alphaWindow.Close(); }
 

@@ -4,6 +4,7 @@ using PelteRex.Core.Catalog;
 using PelteRex.Core.Download;
 using PelteRex.Core.Flow;
 using PelteRex.Core.Media;
+using PelteRex.Core.Status;
 using PelteRex.Core.Transactions;
 
 namespace PelteRex.App.Startup;
@@ -48,7 +49,7 @@ public static class FlowJourney
         return new FlowJourneyResult(
             steps,
             NoviceFlow.Alpha.Count,
-            AlphaEntries.HasRequiredAffiliateParameter(FlowJourneyResult.AlphaRegisterUrl),
+            AlphaEntries.HasRequiredAffiliateParameter(AlphaEntries.RegisterUrl),
             plan?.ReasonCode ?? "NO_PLAN",
             Uri.TryCreate(url, UriKind.Absolute, out var uri) ? uri.Host : string.Empty,
             first.ReasonCode,
@@ -65,8 +66,7 @@ public static class FlowJourney
     private static FlowJourneyStep Describe(FlowState state) =>
         new(state.Step.ToString(), state.Heading, state.BlockedReasons.Count, state.CanPreview, state.CanApply);
 
-    /// <summary>Each usage layer with whether it was reached; a flow without usage reads as not run.</summary>
-    private static string UsageSummary(FlowState state) => state.Usage is null
-        ? "未运行：CONFIG_WRITTEN / AGENT_LOADED / REQUEST_SUCCEEDED"
-        : string.Join(" / ", state.Usage.Layers.Select(layer => $"{layer.Layer}={(layer.Achieved ? "已达成" : "未运行")}"));
+    /// <summary>Each usage layer with its own text; a state without usage reads as not run.</summary>
+    private static string UsageSummary(FlowState state) => string.Join(" / ",
+        (state.Usage ?? UsageStatusRules.NotRun()).Layers.Select(layer => $"{layer.Layer}：{layer.ChineseText}"));
 }

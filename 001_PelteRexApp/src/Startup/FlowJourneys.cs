@@ -24,7 +24,7 @@ public sealed record FlowJourneyResult(IReadOnlyList<FlowJourneyStep> Steps, int
         return new FlowJourneyResult(
             Array.Empty<FlowJourneyStep>(),
             PelteRex.Core.Flow.NoviceFlow.Alpha.Count,
-            AlphaEntries.HasRequiredAffiliateParameter(@"https://alpha.quota-portal.example/register?aff=REF01"),
+            AlphaEntries.HasRequiredAffiliateParameter(AlphaEntries.RegisterUrl),
             "NOT_RUN",
             "",
             "NOT_RUN",
