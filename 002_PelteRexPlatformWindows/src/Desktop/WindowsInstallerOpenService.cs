@@ -1,5 +1,4 @@
 using System.Security.Cryptography;
-using PelteRex.Core.FileSafety;
 
 namespace PelteRex.Platform.Windows.Desktop;
 
@@ -28,14 +27,14 @@ public sealed class WindowsInstallerOpenService
     {
         ArgumentNullException.ThrowIfNull(request);
         if (!request.UserConfirmed) return Block("NO_USER_CONFIRMATION", "必须先由用户明确确认打开；未确认时不触碰启动器。");
-        if (!request.AuthorizedMedia) return Block("MEDIA_NOT_AUTHORIZED", "授权介质身份未确认；本平台层不实现介质探测，因此阻断打开。");
+        if (!request.AuthorizedMedia) return Block("MEDIA_NOT_AUTHORIZED", "授权介质身份未确认，因此阻断打开。");
         // A zero expected size is allowed; the hash must be exactly 64 hex digits in either case,
         // matching the case-insensitive comparison below.
         if (request.ExpectedSize < 0 || request.ExpectedSha256.Length != 64 || request.ExpectedSha256.Any(c => !Uri.IsHexDigit(c)) || string.IsNullOrWhiteSpace(request.ExpectedPublisher)) return Block("INVALID_BINDING", "大小、SHA-256 或期望发布者绑定无效，阻断打开。");
         if (!SupportedExtensions.Contains(Path.GetExtension(request.Path))) return Block("UNSUPPORTED_FORMAT", "只支持经过签名校验的 EXE/MSI；ZIP 是安装包，不是可直接安装的可执行文件。");
         if (!IsLocalDrivePath(request.Path)) return Block("NOT_LOCAL_PHYSICAL_PATH", "只允许完全限定的本地 Windows 驱动器路径；UNC、设备路径和相对路径均被拒绝。");
 
-        var guard = WindowsPathGuard.Inspect(request.Path, request.ExpectedRoot, directoryRequired: false);
+        var guard = WindowsPathGuard.Inspect(request.Path, request.ExpectedRoot, requireCurrentUserScope: false);
         if (!guard.Ok) return Block("PHYSICAL_PATH_REJECTED", "Windows 物理路径检查失败：" + guard.ChineseMessage);
         var path = Path.GetFullPath(request.Path);
         // Any difference between the normalized request path and the guard's resolved path blocks,
@@ -58,7 +57,7 @@ public sealed class WindowsInstallerOpenService
             if (!trust.IsTrusted) return new InstallerOpenResult(InstallerOpenStatus.Blocked, "PUBLISHER_NOT_TRUSTED", trust.ChineseMessage, actualHash, trust.ActualPublisher);
 
             // Final gate immediately before process start; the held read/deny-delete stream remains open until launcher returns.
-            var finalGuard = WindowsPathGuard.Inspect(path, request.ExpectedRoot, directoryRequired: false);
+            var finalGuard = WindowsPathGuard.Inspect(path, request.ExpectedRoot, requireCurrentUserScope: false);
             if (!finalGuard.Ok || !string.Equals(finalGuard.ResolvedPath, path, StringComparison.OrdinalIgnoreCase)) return Block("FINAL_PATH_GATE_FAILED", "最终打开闸门无法证明文件仍位于原物理路径，阻断打开。");
             var opened = _launcher.OpenExactPath(path);
             return opened.Started
