@@ -6,7 +6,7 @@ namespace PelteRex.Fixtures;
 /// </summary>
 public static class FakeSecrets
 {
-    public const string AlphaLike = "sk-mock-alpha-7f3c1d7b5e2a4c6f8b0d1e3a5c7f9b2d";
+    public const string Alpha = "sk-mock-alpha-7f3c1d7b5e2a4c6f8b0d1e3a5c7f9b2d";
     /// <summary>
     /// Lacks the sk-mock prefix, so IsObviouslyFake returns false for it.
     /// </summary>
@@ -22,7 +22,7 @@ public static class FakeSecrets
     /// </summary>
     public static IReadOnlyList<string> All => new[]
     {
-        AlphaLike, Short, SpecialCharacters, OtherProvider,
+        Alpha, Short, SpecialCharacters, OtherProvider,
     };
 
     /// <summary>是否为夹具密钥（用于确认测试从未使用真实密钥）。</summary>

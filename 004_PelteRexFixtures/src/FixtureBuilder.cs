@@ -89,10 +89,10 @@ public static class FixtureBuilder
             root,
             paths,
             agent,
-            sibling: null,
-            mediaProbe: FixtureMediaIdentityProbe.Result(MediaIdentityOutcome.Existing),
-            interruptedJournal: null,
-            originalGatewayHash: agent.CurrentSha256(),
+            SecondaryAgent: null,
+            MediaIdentity: FixtureMediaIdentityProbe.Result(MediaIdentityOutcome.ConfirmedOriginal),
+            Journal: null,
+            BaselineSha256: agent.CurrentSha256(),
             new Dictionary<string, string>
             {
                 ["配置存在"] = agent.ConfigExists.ToString(),
@@ -113,10 +113,10 @@ public static class FixtureBuilder
             root,
             paths,
             agent,
-            sibling: null,
-            mediaProbe: FixtureMediaIdentityProbe.Result(MediaIdentityOutcome.Existing),
-            interruptedJournal: null,
-            originalGatewayHash: agent.CurrentSha256(),
+            SecondaryAgent: null,
+            MediaIdentity: FixtureMediaIdentityProbe.Result(MediaIdentityOutcome.ConfirmedOriginal),
+            Journal: null,
+            BaselineSha256: agent.CurrentSha256(),
             new Dictionary<string, string>
             {
                 ["格式"] = agent.Definition.Format.ToString(),
@@ -177,10 +177,10 @@ public static class FixtureBuilder
             root,
             paths,
             agent,
-            sibling: null,
-            mediaProbe: FixtureMediaIdentityProbe.Result(MediaIdentityOutcome.Existing),
-            interruptedJournal: null,
-            originalGatewayHash: agent.CurrentSha256(),
+            SecondaryAgent: null,
+            MediaIdentity: FixtureMediaIdentityProbe.Result(MediaIdentityOutcome.ConfirmedOriginal),
+            Journal: null,
+            BaselineSha256: agent.CurrentSha256(),
             new Dictionary<string, string>
             {
                 ["允许集合数量"] = "3",
@@ -211,10 +211,10 @@ public static class FixtureBuilder
             root,
             paths,
             existing,
-            sibling: absent,
-            mediaProbe: FixtureMediaIdentityProbe.Result(MediaIdentityOutcome.Existing),
-            interruptedJournal: null,
-            originalGatewayHash: existing.CurrentSha256(),
+            SecondaryAgent: absent,
+            MediaIdentity: FixtureMediaIdentityProbe.Result(MediaIdentityOutcome.ConfirmedOriginal),
+            Journal: null,
+            BaselineSha256: existing.CurrentSha256(),
             new Dictionary<string, string>
             {
                 ["已有配置哈希"] = existing.CurrentSha256(),
@@ -252,10 +252,10 @@ public static class FixtureBuilder
             root,
             paths,
             agent,
-            sibling: null,
-            mediaProbe: FixtureMediaIdentityProbe.Result(MediaIdentityOutcome.Existing),
-            interruptedJournal: null,
-            originalGatewayHash: agent.CurrentSha256(),
+            SecondaryAgent: null,
+            MediaIdentity: FixtureMediaIdentityProbe.Result(MediaIdentityOutcome.ConfirmedOriginal),
+            Journal: null,
+            BaselineSha256: agent.CurrentSha256(),
             new Dictionary<string, string>
             {
                 ["解析失败"] = parses.ToString(),
@@ -298,10 +298,10 @@ public static class FixtureBuilder
             root,
             paths,
             agent,
-            sibling: null,
-            mediaProbe: FixtureMediaIdentityProbe.Result(MediaIdentityOutcome.Existing),
-            interruptedJournal: record,
-            originalGatewayHash: baselineHash,
+            SecondaryAgent: null,
+            MediaIdentity: FixtureMediaIdentityProbe.Result(MediaIdentityOutcome.ConfirmedOriginal),
+            Journal: record,
+            BaselineSha256: baselineHash,
             new Dictionary<string, string>
             {
                 ["基线哈希"] = baselineHash,
@@ -364,10 +364,10 @@ public static class FixtureBuilder
             root,
             paths,
             first,
-            sibling: second,
-            mediaProbe: FixtureMediaIdentityProbe.Result(MediaIdentityOutcome.Existing),
-            interruptedJournal: record,
-            originalGatewayHash: firstBaseline,
+            SecondaryAgent: second,
+            MediaIdentity: FixtureMediaIdentityProbe.Result(MediaIdentityOutcome.ConfirmedOriginal),
+            Journal: record,
+            BaselineSha256: firstBaseline,
             new Dictionary<string, string>
             {
                 ["A 当前=事务输出"] = (first.CurrentSha256() == firstActualHash).ToString(),
@@ -417,7 +417,7 @@ public static class FixtureBuilder
             transactionId,
             first.Definition.EntryId,
             "mock-multi-file-adapter",
-            TransactionDirection.Rollback,
+            TransactionDirection.Restore,
             new[]
             {
                 new FileBaseline(first.ConfigPath, false, firstBaseline, firstActualHash, "backups/" + transactionId + "/a.json.bak", "User"),
@@ -432,10 +432,10 @@ public static class FixtureBuilder
             root,
             paths,
             first,
-            sibling: second,
-            mediaProbe: FixtureMediaIdentityProbe.Result(MediaIdentityOutcome.Existing),
-            interruptedJournal: record,
-            originalGatewayHash: firstBaseline,
+            SecondaryAgent: second,
+            MediaIdentity: FixtureMediaIdentityProbe.Result(MediaIdentityOutcome.ConfirmedOriginal),
+            Journal: record,
+            BaselineSha256: firstBaseline,
             new Dictionary<string, string>
             {
                 ["A 备份期望哈希"] = firstBaseline,
@@ -455,7 +455,7 @@ public static class FixtureBuilder
     {
         var (paths, _) = PrepareHome(root);
         var agent = MockAgent.Create(Path.Combine(root, "agent"), MockAgents.JsonSingle, MockConfigTemplates.NormalJson);
-        var mediaProbe = FixtureMediaIdentityProbe.Result(MediaIdentityOutcome.MarkerMissing);
+        var mediaProbe = FixtureMediaIdentityProbe.Result(MediaIdentityOutcome.Ambiguous);
         // No journal is saved in this scenario, which keeps the literal "False" under 存在未完成事务 true
         // for the files on disk. Only the new-action gate is consulted.
         var decision = RestrictedActionGate.DecideForNewActions(mediaProbe);
@@ -464,10 +464,10 @@ public static class FixtureBuilder
             root,
             paths,
             agent,
-            sibling: null,
-            mediaProbe: mediaProbe,
-            interruptedJournal: null,
-            originalGatewayHash: agent.CurrentSha256(),
+            SecondaryAgent: null,
+            MediaIdentity: mediaProbe,
+            Journal: null,
+            BaselineSha256: agent.CurrentSha256(),
             new Dictionary<string, string>
             {
                 ["存在未完成事务"] = "False",
@@ -505,20 +505,20 @@ public static class FixtureBuilder
             .WithPhase(TransactionPhase.Applying);
         journalStore.Save(record);
 
-        var mediaProbe = FixtureMediaIdentityProbe.Result(MediaIdentityOutcome.MarkerMissing);
-        // hasInterruptedTransaction is true because this scenario saves an Applying journal.
-        // sessionApproved is false so no approval from an earlier session is assumed, which is the
+        var mediaProbe = FixtureMediaIdentityProbe.Result(MediaIdentityOutcome.Ambiguous);
+        // hasOpenTransaction is true because this scenario saves an Applying journal.
+        // liveSessionConfirmedOriginalMedia is false so no approval from an earlier session is assumed, which is the
         // cold-start condition this scenario exists to check.
-        var decision = RecoveryAuthorizationPolicy.Decide(mediaProbe, hasInterruptedTransaction: true, sessionApproved: false);
+        var decision = RecoveryAuthorizationPolicy.Decide(mediaProbe, hasOpenTransaction: true, liveSessionConfirmedOriginalMedia: false);
         return new FixtureInstance(
             Describe(FixtureScenarioKind.ColdStartRecovery),
             root,
             paths,
             agent,
-            sibling: null,
-            mediaProbe: mediaProbe,
-            interruptedJournal: record,
-            originalGatewayHash: baseline,
+            SecondaryAgent: null,
+            MediaIdentity: mediaProbe,
+            Journal: record,
+            BaselineSha256: baseline,
             new Dictionary<string, string>
             {
                 ["恢复模式"] = decision.Mode.ToString(),
@@ -554,17 +554,17 @@ public static class FixtureBuilder
 
         // Two probes are evaluated for the report, but the instance carries only the plain-file
         // copy probe. The disk-image outcome is checked only through the gate and policy results.
-        var copyProbe = FixtureMediaIdentityProbe.Result(MediaIdentityOutcome.CopiedAsPlainFile);
-        var imageProbe = FixtureMediaIdentityProbe.Result(MediaIdentityOutcome.DifferentDiskImage);
+        var copyProbe = FixtureMediaIdentityProbe.Result(MediaIdentityOutcome.UnauthorizedCopyHashMismatch);
+        var imageProbe = FixtureMediaIdentityProbe.Result(MediaIdentityOutcome.UnauthorizedCopySevereQuorum);
         return new FixtureInstance(
             Describe(FixtureScenarioKind.CopyDiskRefused),
             root,
             paths,
             agent,
-            sibling: null,
-            mediaProbe: copyProbe,
-            interruptedJournal: record,
-            originalGatewayHash: baseline,
+            SecondaryAgent: null,
+            MediaIdentity: copyProbe,
+            Journal: record,
+            BaselineSha256: baseline,
             new Dictionary<string, string>
             {
                 ["文件复制判定"] = RestrictedActionGate.DecideForNewActions(copyProbe).ReasonCode,

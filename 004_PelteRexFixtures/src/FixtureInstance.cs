@@ -13,9 +13,9 @@ public sealed record FixtureInstance(
     string Root,
     PelteRexPaths Paths,
     MockAgent Agent,
-    MockAgent SecondaryAgent,
+    MockAgent? SecondaryAgent,
     MediaIdentityResult MediaIdentity,
-    TransactionJournalRecord Journal,
+    TransactionJournalRecord? Journal,
     string BaselineSha256,
     IReadOnlyDictionary<string, string> Facts,
     IReadOnlyDictionary<string, SecretFileRole> SecretFiles)
@@ -26,3 +26,6 @@ public sealed record FixtureInstance(
     /// <summary>当前测试配置 SHA256。</summary>
     public string CurrentSha256 => Agent.CurrentSha256();
 }
+
+/// <summary>秘密文件角色：允许携带秘密的位置，或必须只出现脱敏形态的位置。</summary>
+public enum SecretFileRole { AllowedSecretBearing, MustNotContainSecret }

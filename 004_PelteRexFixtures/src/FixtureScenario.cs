@@ -10,3 +10,19 @@ public sealed record FixtureScenario(
     string Description,
     IReadOnlyList<string> Hazards,
     IReadOnlyList<string> ExpectedBehaviors);
+
+/// <summary>11 个隔离场景，顺序即目录顺序（FIX-01 … FIX-11）。</summary>
+public enum FixtureScenarioKind
+{
+    MockAgent,
+    SanitizedConfig,
+    SanitizedKey,
+    NormalConfig,
+    BrokenFormat,
+    ExternalConflict,
+    WriteInterrupted,
+    RollbackFailure,
+    MediaIdentityAmbiguous,
+    ColdStartRecovery,
+    CopyDiskRefused,
+}

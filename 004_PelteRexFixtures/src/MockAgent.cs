@@ -4,7 +4,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using PelteRex.Core.Config;
 using PelteRex.Core.Disclosure;
-using PelteRex.Core.Evidence;
 using PelteRex.Core.Paths;
 using PelteRex.Core.Secrets;
 using PelteRex.Core.Transactions;
@@ -102,18 +101,18 @@ public sealed class MockNativeConfigAdapter : INativeConfigAdapter
         Binding = new AdapterBinding(
             AdapterId: $"{agent.Definition.ProductId}-adapter",
             ProductId: agent.Definition.ProductId,
-            CatalogProductKey: "mock-fixture",
-            MinimumVersion: agent.Definition.Version,
-            MaximumVersion: agent.Definition.Version,
-            SupportedArchitecture: agent.Definition.Architecture,
-            Scope: ConfigScope.CurrentUser,
-            Format: agent.Definition.Format.ToString(),
+            ProductBranch: "mock-fixture",
+            VersionMinimum: agent.Definition.Version,
+            VersionMaximum: agent.Definition.Version,
+            WindowsArchitecture: agent.Definition.Architecture,
+            Scope: ConfigScope.User,
+            NativeFormat: agent.Definition.Format.ToString(),
             OwnedFields: agent.Definition.OwnedFields,
             PreservedAreas: agent.Definition.PreservedAreas,
-            RestartRequirement: agent.Definition.RequiresRestart
+            Restart: agent.Definition.RequiresRestart
                 ? RestartRequirement.RequiresRestart
                 : RestartRequirement.NoRestart,
-            EvidenceDate: agent.Definition.OfficialSourceDate,
+            OfficialSourceDate: agent.Definition.OfficialSourceDate,
             EvidenceStatus: agent.Definition.EvidenceStatus);
     }
 
@@ -181,12 +180,12 @@ public sealed class MockNativeConfigAdapter : INativeConfigAdapter
             }
         }
 
-        // WillShow is always composed, including for ABSENT and broken targets, and confirmation
-        // is always required.
+        // The disclosure text is always composed, including for ABSENT and broken targets, and
+        // plaintext disclosure is always required.
         return Task.FromResult(new ConfigPreview(
             transactionId, Binding.AdapterId, draft.EntryId, targets, changes, summary,
-            RequiresConfirmation: true, WillShow: PlaintextDisclosure.Compose(_agent.Definition.OriginalName, _agent.ConfigPath),
-            Blockers: blockers, ReconfirmationRequired: hadWarnings, ReconfirmationReason: reason));
+            RequiresPlaintextDisclosure: true, PlaintextDisclosureText: PlaintextDisclosure.Compose(_agent.Definition.OriginalName, _agent.ConfigPath),
+            Warnings: blockers, Blocked: hadWarnings, BlockReason: reason));
     }
 
     public Task<ApplyOutcome> ApplyAsync(ConfigPreview preview, CancellationToken cancellationToken)
@@ -452,3 +451,108 @@ public sealed class RecordingExternalNavigator : PelteRex.Core.Flow.IExternalNav
 /// 确定性夹具条目的规格（合成值，无一为真实凭据）：条目标识、文件名、SHA-256、大小、版本与架构。
 /// </summary>
 public sealed record FixtureEntrySpec(string EntryId, string FileName, string Sha256, long SizeBytes, string Version, string Architecture);
+
+/// <summary>原生配置文本的形态：JSON 对象树，或按节分组的行式键值。</summary>
+public enum ConfigFormatKind { JsonWithMarkers, LineOriented }
+
+/// <summary>
+/// 假 Agent 的身份字段与适配声明（合成值）：条目、产品、原名、版本、架构、配置格式与文件名、
+/// 获授权字段（以点分路径书写）、保留区、是否需重启、官方来源日期与证据状态。
+/// </summary>
+public sealed record MockAgentDefinition(
+    string EntryId,
+    string ProductId,
+    string OriginalName,
+    string Version,
+    string Architecture,
+    ConfigFormatKind Format,
+    string ConfigFileName,
+    IReadOnlyList<string> OwnedFields,
+    IReadOnlyList<string> PreservedAreas,
+    bool RequiresRestart,
+    string OfficialSourceDate,
+    AdapterEvidenceStatus EvidenceStatus);
+
+/// <summary>两种夹具 Agent：单文件 JSON 与行式文本。二者都没有官方来源，证据状态保持未验证。</summary>
+public static class MockAgents
+{
+    public static MockAgentDefinition JsonSingle { get; } = new(
+        "MOCK-JSON-SINGLE", "mock-agent-json", "MockAgent JSON 夹具", "0.0.0-fixture", "x64",
+        ConfigFormatKind.JsonWithMarkers, "model.json",
+        ["models.providers.alpha.baseUrl", "models.providers.alpha.apiKey"],
+        ["models.providers.other", "mcp", "skills", "permissions", "userCustom"],
+        RequiresRestart: false, OfficialSourceDate: string.Empty, AdapterEvidenceStatus.Unverified);
+
+    public static MockAgentDefinition LineOriented { get; } = new(
+        "MOCK-LINE-ORIENTED", "mock-agent-line", "MockAgent 行式夹具", "0.0.0-fixture", "x64",
+        ConfigFormatKind.LineOriented, "config.toml",
+        ["providers.alpha.baseUrl", "providers.alpha.apiKey"],
+        ["providers.other", "userCustom", "comments"],
+        RequiresRestart: false, OfficialSourceDate: string.Empty, AdapterEvidenceStatus.Unverified);
+}
+
+/// <summary>
+/// 落在真实磁盘上的假 Agent：自己的目录与一份原生配置文件。空配置文本表示 ABSENT（不建文件）。
+/// 直接写入只供夹具制造场景，不经过事务引擎。
+/// </summary>
+public sealed class MockAgent
+{
+    private static readonly System.Text.UTF8Encoding Utf8NoBom = new(encoderShouldEmitUTF8Identifier: false);
+
+    private MockAgent(string root, MockAgentDefinition definition)
+    {
+        Root = root;
+        Definition = definition;
+        ConfigPath = Path.Combine(root, definition.ConfigFileName);
+    }
+
+    public string Root { get; }
+
+    public MockAgentDefinition Definition { get; }
+
+    public string ConfigPath { get; }
+
+    public bool ConfigExists => File.Exists(ConfigPath);
+
+    /// <summary>
+    /// The root is created; a non-empty text is written without BOM, so Sha256OfFile equals
+    /// Sha256OfText of it. An empty text leaves the target ABSENT, removing a file left by an
+    /// earlier build into the same root.
+    /// </summary>
+    public static MockAgent Create(string root, MockAgentDefinition definition, string configText)
+    {
+        ArgumentException.ThrowIfNullOrWhiteSpace(root);
+        ArgumentNullException.ThrowIfNull(definition);
+        ArgumentNullException.ThrowIfNull(configText);
+        var agent = new MockAgent(Path.GetFullPath(root), definition);
+        Directory.CreateDirectory(agent.Root);
+        if (configText.Length > 0)
+        {
+            agent.WriteConfigDirect(configText);
+        }
+        else if (agent.ConfigExists)
+        {
+            File.Delete(agent.ConfigPath);
+        }
+        return agent;
+    }
+
+    public string ReadConfig() => File.ReadAllText(ConfigPath, Utf8NoBom);
+
+    /// <summary>"ABSENT" for a missing target, as the transaction engine writes it.</summary>
+    public string CurrentSha256() => ConfigExists ? Sha256OfFile(ConfigPath) : "ABSENT";
+
+    public ConfigTargetFile Target() =>
+        new(ConfigPath, ConfigExists, ConfigExists ? Sha256OfFile(ConfigPath) : null, ConfigScope.User);
+
+    public void WriteConfigDirect(string text) => File.WriteAllText(ConfigPath, text, Utf8NoBom);
+
+    public void AppendConfigDirect(string text) => File.AppendAllText(ConfigPath, text, Utf8NoBom);
+
+    /// <summary>Lower-case hex SHA-256 of the UTF-8 bytes without BOM.</summary>
+    public static string Sha256OfText(string text) =>
+        Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(text))).ToLowerInvariant();
+
+    public static string Sha256OfFile(string path) =>
+        Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(path))).ToLowerInvariant();
+}
