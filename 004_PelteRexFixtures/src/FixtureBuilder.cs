@@ -417,7 +417,7 @@ public static class FixtureBuilder
             transactionId,
             first.Definition.EntryId,
             "mock-multi-file-adapter",
-            TransactionDirection.Restore,
+            TransactionDirection.Rollback,
             new[]
             {
                 new FileBaseline(first.ConfigPath, false, firstBaseline, firstActualHash, "backups/" + transactionId + "/a.json.bak", "User"),

@@ -203,10 +203,10 @@ public sealed class PlatformTests : IDisposable
         const long GiB = 1024L * 1024 * 1024;
         DownloadVolumeSnapshot Volume(DownloadVolumeKind kind, bool system, long free) => new(root, kind, system, free);
 
-        var planned = new WindowsDownloadLocationProvider(() => [Volume(DownloadVolumeKind.Fixed, false, 30 * GiB)]).Plan(GiB);
-        var small = new WindowsDownloadLocationProvider(() => [Volume(DownloadVolumeKind.Fixed, false, 10 * GiB)]).Plan(GiB);
-        var systemOnly = new WindowsDownloadLocationProvider(() => [Volume(DownloadVolumeKind.Fixed, true, 90 * GiB), Volume(DownloadVolumeKind.Removable, false, 90 * GiB)]).Plan(GiB);
-        var fixedFolder = new WindowsDownloadLocationProvider(() => [Volume(DownloadVolumeKind.Fixed, false, GiB)]).ValidateExplicitFolder(_root);
+        var planned = new WindowsDownloadLocationProvider(() => [Volume(DownloadVolumeKind.FixedLocal, false, 30 * GiB)]).Plan(GiB);
+        var small = new WindowsDownloadLocationProvider(() => [Volume(DownloadVolumeKind.FixedLocal, false, 10 * GiB)]).Plan(GiB);
+        var systemOnly = new WindowsDownloadLocationProvider(() => [Volume(DownloadVolumeKind.FixedLocal, true, 90 * GiB), Volume(DownloadVolumeKind.Removable, false, 90 * GiB)]).Plan(GiB);
+        var fixedFolder = new WindowsDownloadLocationProvider(() => [Volume(DownloadVolumeKind.FixedLocal, false, GiB)]).ValidateExplicitFolder(_root);
         var removableFolder = new WindowsDownloadLocationProvider(() => [Volume(DownloadVolumeKind.Removable, false, GiB)]).ValidateExplicitFolder(_root);
 
         Assert.False(planned.RequiresUserSelection);
