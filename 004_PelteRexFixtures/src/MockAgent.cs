@@ -193,14 +193,14 @@ public sealed class MockNativeConfigAdapter : INativeConfigAdapter
         ArgumentNullException.ThrowIfNull(preview);
         // Apply is always refused with no journal entries, whatever the preview holds.
         return Task.FromResult(new ApplyOutcome(
-            ApplyOutcomeKind.Refused, preview.TransactionId, Array.Empty<PelteRex.Core.Transactions.JournalFileOutcome>(),
+            ApplyOutcomeKind.NotImplementedBlocked, preview.TransactionId, Array.Empty<PelteRex.Core.Transactions.JournalFileOutcome>(),
             "写入执行属于切片 3（安全配置事务核心）：本夹具只提供解析与脱敏预览，不做任何目标写入。"));
     }
 
     public Task<RestoreOutcome> RestoreAsync(string transactionId, CancellationToken cancellationToken)
     {
         return Task.FromResult(new RestoreOutcome(
-            ApplyOutcomeKind.Refused, transactionId, PelteRex.Core.Transactions.TransactionPhase.NotReached,
+            ApplyOutcomeKind.NotImplementedBlocked, transactionId, PelteRex.Core.Transactions.TransactionPhase.NotReached,
             Array.Empty<PelteRex.Core.Transactions.JournalFileOutcome>(),
             "恢复执行属于切片 3：本夹具不修改任何目标字节。"));
     }
