@@ -79,6 +79,7 @@ public sealed class PlatformTests : IDisposable
 
     public static TheoryData<string, string, MediaIdentityOutcome> Refusals => new()
     {
+        { "no-anchor", "NO_TRUST_ANCHOR", MediaIdentityOutcome.Ambiguous },
         { "missing", "AUTH_DOCUMENT_MISSING", MediaIdentityOutcome.Ambiguous },
         { "malformed", "AUTH_DOCUMENT_READ_FAILED", MediaIdentityOutcome.Ambiguous },
         { "expired", "AUTH_EXPIRED", MediaIdentityOutcome.Ambiguous },
