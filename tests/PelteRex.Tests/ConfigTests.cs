@@ -162,7 +162,7 @@ public sealed class ConfigTests : IDisposable
     public void AdapterReadiness_ClimbsTheLadderOnlyWithEvidence()
     {
         var shipped = Path.Combine(AppContext.BaseDirectory, "data", "PELTEREX_AGENT_CATALOG_v0.5.json");
-        var shippedCatalog = CatalogStartup.Load(shipped, Sha256(File.ReadAllBytes(shipped))).Catalog!;
+        var shippedCatalog = CatalogStartup.Load(shipped, CatalogContract.ExpectedSha256).Catalog!;
         var all = AdapterReadinessEvaluator.EvaluateAll(shippedCatalog, FreezeRecordFactory.FromCatalog(shippedCatalog));
         Assert.Equal(shippedCatalog.Entries.Count, all.Count);
         Assert.All(all, readiness => Assert.False(readiness.FixtureAllowed || readiness.RealWriteAllowed));
