@@ -2,6 +2,9 @@ using System.Text.Json;
 using PelteRex.App.Flow;
 using PelteRex.App.Startup;
 using PelteRex.App.Updates;
+using PelteRex.Core.Catalog;
+using PelteRex.Core.Media;
+using PelteRex.Core.Transactions;
 using Xunit;
 
 namespace PelteRex.Tests;
@@ -18,6 +21,7 @@ public sealed class AppTests : IDisposable
     public void Dispose()
     {
         Environment.SetEnvironmentVariable(CatalogData.OverrideVariable, null);
+        Environment.SetEnvironmentVariable(SourceDirectoryData.OverrideVariable, null);
         Environment.SetEnvironmentVariable("PELTEREX_HOME", null);
         if (Directory.Exists(_home)) Directory.Delete(_home, recursive: true);
     }
@@ -58,6 +62,41 @@ public sealed class AppTests : IDisposable
         Assert.Equal("NOT_RUN", report.Flow.DownloadPlanReason);
         Assert.False(report.Release.Allowed);
         Assert.Single(report.Release.Blockers);
+    }
+
+    [Fact]
+    public void Startup_self_check_with_a_tampered_source_directory_keeps_the_catalog_and_the_walkthrough()
+    {
+        Directory.CreateDirectory(_home);
+        var tampered = Path.Combine(_home, SourceDirectoryData.FileName);
+        var bytes = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "data", SourceDirectoryData.FileName));
+        File.WriteAllBytes(tampered, [.. bytes, (byte)' ']);
+        Environment.SetEnvironmentVariable(SourceDirectoryData.OverrideVariable, tampered);
+
+        var report = PelteRexBootstrapper.Run(_home);
+
+        Assert.False(report.SourceDirectoryReady);
+        Assert.Contains(report.Steps, step => step.StartsWith("来源目录不可用", StringComparison.Ordinal));
+        Assert.True(report.CatalogReady);
+        Assert.NotEmpty(report.Flow.Steps);
+    }
+
+    [Theory]
+    [InlineData(MediaIdentityOutcome.Absent, "ReadOnlyRecoveryRequired")]
+    [InlineData(MediaIdentityOutcome.ConfirmedOriginal, "WritableRecovery")]
+    [InlineData(MediaIdentityOutcome.UnauthorizedCopyHashMismatch, "DenyAllMutatingRecovery")]
+    public void Walkthrough_with_an_open_transaction_ends_in_recovery_decided_by_the_medium(MediaIdentityOutcome outcome, string mode)
+    {
+        var load = CatalogStartup.Load(Path.Combine(AppContext.BaseDirectory, "data", CatalogData.FileName), CatalogContract.ExpectedSha256).Load;
+        var media = new MediaIdentityResult(outcome, "TEST", "测试介质", "2026-10-02");
+        var open = new OpenTransactionStatus("TX-1", TransactionPhase.Applying,
+            RecoveryAuthorizationPolicy.Decide(media, true, false), ["config.json"], "写入中断");
+
+        var journey = FlowJourney.Run(load, media, [open], _home);
+
+        Assert.Equal("Recovery", journey.Steps[^1].Step);
+        Assert.Equal(mode, journey.RecoveryMode);
+        Assert.Equal(4, journey.Steps.Count);
     }
 
     [Fact]
