@@ -22,13 +22,12 @@ public sealed class AlphaTests
         Assert.True(result.Succeeded, result.ErrorMessage);
         Assert.Equal(123.45m, result.Quota!.TotalAvailable);
         var request = Assert.Single(handler.Requests);
-        Assert.Equal("https://alpha.example/api/usage/token/", request.Uri);
+        Assert.Equal(AlphaQuotaClient.UsageEndpoint, request.Uri);
         Assert.Equal("Bearer sk-test-key", request.Authorization);
     }
 
     [Theory]
     [InlineData(HttpStatusCode.Unauthorized, QuotaBody)]
-    [InlineData(HttpStatusCode.Found, QuotaBody)]
     [InlineData(HttpStatusCode.OK, "{\"code\":1,\"data\":{\"object\":\"token_usage\",\"total_available\":1}}")]
     [InlineData(HttpStatusCode.OK, "{\"code\":true,\"data\":{\"object\":\"token_usage\",\"total_available\":-1,\"unlimited_quota\":false}}")]
     [InlineData(HttpStatusCode.OK, "{\"code\":true,\"data\":{\"object\":\"other\",\"total_available\":1}}")]

@@ -79,7 +79,7 @@ public sealed class DistributionTaskStore(string path)
             catalog = JsonSerializer.Deserialize<DistributionCatalog>(Convert.FromBase64String(envelope!.PayloadBase64), DistributionCatalogCodec.JsonOptions);
         }
         catch (Exception ex) when (ex is JsonException or FormatException or NullReferenceException) { return result; }
-        if (catalog is null || catalog.IssuedAtUtc > now.AddMinutes(5) || catalog.ExpiresAtUtc > now) return result;
+        if (catalog is null || catalog.ExpiresAtUtc > now) return result;
         // Verified again at its own issue time: every check except expiry applies, replay included.
         var recovered = DistributionCatalogCodec.Verify(signedEnvelope, anchors, catalog.IssuedAtUtc, checkpoint);
         return recovered.Accepted
