@@ -104,12 +104,14 @@ public sealed class DistributionTests : IDisposable
         Assert.Equal(5, new FileInfo(Path.Combine(request.DestinationDirectory, "setup.exe.part")).Length);
     }
 
-    [Fact]
-    public async Task ServerErrorLeavesNothingSoTheNextMirrorCompletes()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task ServerErrorLeavesNothingSoTheNextMirrorCompletes(bool connectionFails)
     {
-        var handler = new Handler((r, _) => r.RequestUri!.Host == "dl.example.test"
-            ? new HttpResponseMessage(HttpStatusCode.ServiceUnavailable) { RequestMessage = r }
-            : Body(r, new MemoryStream(Payload)));
+        var handler = new Handler((r, _) => r.RequestUri!.Host != "dl.example.test" ? Body(r, new MemoryStream(Payload))
+            : connectionFails ? throw new HttpRequestException("refused")
+            : new HttpResponseMessage(HttpStatusCode.ServiceUnavailable) { RequestMessage = r });
         using var http = new HttpClient(handler);
         var downloader = new ResumableDownloader(http, [new Uri(Origin), new Uri(Mirror)]);
 
