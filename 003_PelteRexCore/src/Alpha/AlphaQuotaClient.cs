@@ -23,7 +23,7 @@ public sealed record AlphaQuotaResult(bool Succeeded, AlphaQuota? Quota, string 
 /// </summary>
 public sealed class AlphaQuotaClient
 {
-    public const string UsageEndpoint = "https://alpha.relay.example/api/usage/token/";
+    public const string UsageEndpoint = "https://alpha.example/api/usage/token/";
     /// <summary>
     /// The cap is 262,144 bytes, applied to both the declared length and the bytes actually read.
     /// </summary>
