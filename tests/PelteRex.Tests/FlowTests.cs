@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using PelteRex.Core.Catalog;
 using PelteRex.Core.Config;
 using PelteRex.Core.Download;
@@ -78,6 +79,19 @@ public sealed class FlowTests : IDisposable
         var cancelled = wizard.Cancel();
         Assert.Equal(WizardStep.Cancelled, cancelled.Step);
         Assert.False(cancelled.CanCancel || cancelled.CanRestore || cancelled.CanApply);
+    }
+
+    [Fact]
+    public void ConfigWizard_OnOfflineMock_WritesAKeyWithQuotesAndBackslashesAsValidJson()
+    {
+        const string key = "sk-mock-\"quoted\"\\path-0123456789";
+        var (target, wizard) = MockWizard();
+        wizard.SelectTarget();
+        wizard.ImportKey(key, userConfirmed: true);
+
+        Assert.Equal(WizardStep.PreviewReady, wizard.RequestPreview().Step);
+        Assert.Equal(WizardStep.Applied, wizard.ConfirmAndApply(userConfirmed: true).Step);
+        Assert.Equal(key, JsonNode.Parse(target.ReadConfig())!["apiKey"]!.GetValue<string>());
     }
 
     [Fact]

@@ -165,13 +165,13 @@ public sealed class OfflineMockTarget : IDisposable
     public string RenderContent(SecretValue secret)
     {
         ArgumentNullException.ThrowIfNull(secret);
-        // The returned text holds the key in plain form. PreviewAsync masks every apiKey value it
-        // takes from it.
+        // The returned text holds the key in plain form, JSON-escaped. PreviewAsync masks every
+        // apiKey value it takes from it.
         return $$"""
             {
               "provider": "offline-mock",
               "baseUrl": "https://alpha-mock.invalid/v1",
-              "apiKey": "{{secret.Reveal()}}"
+              "apiKey": "{{JsonEncodedText.Encode(secret.Reveal(), JavaScriptEncoder.UnsafeRelaxedJsonEscaping)}}"
             }
             """;
     }
