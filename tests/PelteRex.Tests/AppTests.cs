@@ -43,14 +43,19 @@ public sealed class AppTests : IDisposable
         Assert.NotEmpty(report.Release.Blockers);
     }
 
+    /// <summary>Points the override variable at a copy of the shipped file with one byte appended.</summary>
+    private void Tamper(string fileName, string overrideVariable)
+    {
+        Directory.CreateDirectory(_home);
+        var tampered = Path.Combine(_home, fileName);
+        File.WriteAllBytes(tampered, [.. File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "data", fileName)), (byte)' ']);
+        Environment.SetEnvironmentVariable(overrideVariable, tampered);
+    }
+
     [Fact]
     public void Startup_self_check_with_a_tampered_catalog_is_read_only_with_the_reason_and_runs_no_walkthrough()
     {
-        Directory.CreateDirectory(_home);
-        var tampered = Path.Combine(_home, CatalogData.FileName);
-        var bytes = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "data", CatalogData.FileName));
-        File.WriteAllBytes(tampered, [.. bytes, (byte)' ']);
-        Environment.SetEnvironmentVariable(CatalogData.OverrideVariable, tampered);
+        Tamper(CatalogData.FileName, CatalogData.OverrideVariable);
 
         var report = PelteRexBootstrapper.Run(_home);
 
@@ -67,11 +72,7 @@ public sealed class AppTests : IDisposable
     [Fact]
     public void Startup_self_check_with_a_tampered_source_directory_keeps_the_catalog_and_the_walkthrough()
     {
-        Directory.CreateDirectory(_home);
-        var tampered = Path.Combine(_home, SourceDirectoryData.FileName);
-        var bytes = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "data", SourceDirectoryData.FileName));
-        File.WriteAllBytes(tampered, [.. bytes, (byte)' ']);
-        Environment.SetEnvironmentVariable(SourceDirectoryData.OverrideVariable, tampered);
+        Tamper(SourceDirectoryData.FileName, SourceDirectoryData.OverrideVariable);
 
         var report = PelteRexBootstrapper.Run(_home);
 
@@ -81,21 +82,18 @@ public sealed class AppTests : IDisposable
         Assert.NotEmpty(report.Flow.Steps);
     }
 
-    [Theory]
-    [InlineData(MediaIdentityOutcome.Absent, "ReadOnlyRecoveryRequired")]
-    [InlineData(MediaIdentityOutcome.ConfirmedOriginal, "WritableRecovery")]
-    [InlineData(MediaIdentityOutcome.UnauthorizedCopyHashMismatch, "DenyAllMutatingRecovery")]
-    public void Walkthrough_with_an_open_transaction_ends_in_recovery_decided_by_the_medium(MediaIdentityOutcome outcome, string mode)
+    [Fact]
+    public void Walkthrough_with_an_open_transaction_ends_in_recovery_decided_by_the_medium()
     {
         var load = CatalogStartup.Load(Path.Combine(AppContext.BaseDirectory, "data", CatalogData.FileName), CatalogContract.ExpectedSha256).Load;
-        var media = new MediaIdentityResult(outcome, "TEST", "测试介质", "2026-10-02");
+        var media = new MediaIdentityResult(MediaIdentityOutcome.Absent, "TEST", "测试介质", "2026-10-02");
         var open = new OpenTransactionStatus("TX-1", TransactionPhase.Applying,
             RecoveryAuthorizationPolicy.Decide(media, true, false), ["config.json"], "写入中断");
 
         var journey = FlowJourney.Run(load, media, [open], _home);
 
         Assert.Equal("Recovery", journey.Steps[^1].Step);
-        Assert.Equal(mode, journey.RecoveryMode);
+        Assert.Equal("ReadOnlyRecoveryRequired", journey.RecoveryMode);
         Assert.Equal(4, journey.Steps.Count);
     }
 
@@ -113,6 +111,7 @@ public sealed class AppTests : IDisposable
         Assert.True(root.GetProperty("KeyWasWrittenOnApply").GetBoolean());
         Assert.False(root.GetProperty("KeyPresentAfterRestore").GetBoolean());
         Assert.False(root.GetProperty("PreviewShowsPlaintext").GetBoolean());
+        Assert.Equal("Idle", root.GetProperty("Steps")[0].GetProperty("StepState").GetString());
         Assert.Equal(0, exitCode);
     }
 

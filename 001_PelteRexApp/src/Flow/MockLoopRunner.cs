@@ -42,6 +42,7 @@ public static class MockLoopRunner
         var steps = new List<StepEvidence>();
 
         var initialNote = panel.EnsureReady();
+        var initialState = panel.State;
         var fakeKey = BuildFakeKey();
 
         var selected = panel.SelectTarget();
@@ -69,7 +70,7 @@ public static class MockLoopRunner
 
         var cancelled = panel.Cancel();
 
-        steps.Add(StepEvidence.From("init", panel.State, initialNote));
+        steps.Add(StepEvidence.From("init", initialState, initialNote));
         steps.Add(StepEvidence.From("selectTarget", selected, panel.TargetRoot));
         steps.Add(StepEvidence.From("importKey", keyStep, "已按掩码读入假 Key，明文不记录。"));
         steps.Add(StepEvidence.From("preview", preview, previewLines));
