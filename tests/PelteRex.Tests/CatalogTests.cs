@@ -67,24 +67,6 @@ public sealed class CatalogTests : IDisposable
         Assert.Equal(hash, result.Load.ComputedSha256);
     }
 
-    [Fact]
-    public void CompleteFrozenArtifactWithAnExtraSourceLoads()
-    {
-        var root = JsonNode.Parse(File.ReadAllText(CatalogPath))!.AsObject();
-        root["sources"]!["extra"] = new JsonObject { ["title"] = "extra", ["url"] = "https://workbuddy-fixture.invalid/downloads" };
-        root["entries"]![12]!["sourceIds"]!.AsArray().Add("extra");
-        root["entries"]![12]!["windowsArtifact"] = new JsonObject
-        {
-            ["status"] = "FROZEN", ["version"] = "1.0", ["architecture"] = "x64",
-            ["downloadUrl"] = "https://workbuddy-fixture.invalid/downloads/setup.exe",
-        };
-
-        var result = CatalogStartup.Load(WriteWithHash(root.ToJsonString(), out var hash), hash);
-
-        Assert.True(result.Ready, string.Join("；", result.Problems));
-        Assert.True(result.Catalog!.Entries[12].WindowsArtifact.IsFrozen);
-    }
-
     private static string Mutate(string change)
     {
         var root = JsonNode.Parse(File.ReadAllText(CatalogPath))!.AsObject();

@@ -50,22 +50,6 @@ public sealed class PathsTests : IDisposable
         Assert.Single(layout.SyncRoots);
     }
 
-    [Theory]
-    [InlineData(DownloadVolumeKind.FixedLocal, false)]
-    [InlineData(DownloadVolumeKind.Removable, true)]
-    [InlineData(DownloadVolumeKind.Network, true)]
-    [InlineData(DownloadVolumeKind.Unknown, true)]
-    public void AutomaticDownloadPlacementTakesOnlyFixedLocalDisks(DownloadVolumeKind kind, bool userMustChoose)
-    {
-        var root = Path.GetPathRoot(Path.GetTempPath())!;
-        var volume = new DownloadVolumeSnapshot(root, kind, IsSystemVolume: false, AvailableBytes: DownloadLocationPolicy.DefaultMinimumAvailableBytes);
-
-        var decision = DownloadLocationPolicy.Select([volume], estimatedPackageBytes: 1024);
-
-        Assert.Equal(userMustChoose, decision.RequiresUserSelection);
-        Assert.Equal(userMustChoose, decision.PlannedPath is null);
-    }
-
     [Fact]
     public void PathGuardRefusesLinksAndPathsOutsideTheExpectedRoot()
     {

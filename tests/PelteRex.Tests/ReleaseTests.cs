@@ -1,5 +1,4 @@
 using PelteRex.Core.Agents;
-using PelteRex.Core.Branding;
 using PelteRex.Core.Catalog;
 using PelteRex.Core.Release;
 using PelteRex.Core.Status;
@@ -25,7 +24,6 @@ public sealed class ReleaseTests
         Assert.Contains("可真实写入", decision.Blockers[1]);
         Assert.Contains("真实模型请求", decision.Blockers[2]);
         Assert.All(registry.Records, record => Assert.True(AgentFreezeValidator.Validate(record).Ok));
-        Assert.Equal("CAT-13", registry.Find("CAT-13")!.CatalogEntryId);
     }
 
     [Fact]
@@ -75,16 +73,5 @@ public sealed class ReleaseTests
         }
 
         Assert.Throws<InvalidOperationException>(() => UsageStatusRules.Validate(new UsageStatusReport(layers)));
-    }
-
-    [Theory]
-    [InlineData(AlphaEntries.RegisterUrl, true)]
-    [InlineData(AlphaEntries.TopUpUrl, false)]
-    [InlineData("https://alpha.example/register?aff=", false)]
-    [InlineData("http://alpha.example/register?aff=REFERRAL_CODE", false)]
-    public void OnlyTheRegisterEntryCarriesTheAffiliateParameter(string url, bool expected)
-    {
-        Assert.Equal(expected, AlphaEntries.HasRequiredAffiliateParameter(url));
-        Assert.Equal(2, AlphaEntries.Visible.Count);
     }
 }

@@ -50,7 +50,7 @@ public static class PelteRexBootstrapper
         }
 
         // 目录先行：按冻结哈希装载模型目录与来源目录
-        CatalogStartupResult startup = CatalogStartup.Load(CatalogData.ResolveCatalogPath(), "54d2736ba9f0b792b43f63b05525a5fceccd5c524e093819f333421c80a06e5f");
+        CatalogStartupResult startup = CatalogStartup.Load(CatalogData.ResolveCatalogPath(), "7b3047bcc6e168d6d2af3940badb2c87f2133d64491215046decc4d0cb5cf84e");
         CatalogLoadResult load = startup.Load;
 
         string sourcePath = SourceDirectoryData.ResolveSourcePath();

@@ -55,7 +55,7 @@ public static class CatalogContract
     /// </summary>
     public const string ExpectedRevision = "PELTEREX-CATALOG-20261001-05";
     public const int ExpectedItemCount = 22;
-    public const string ExpectedSha256 = "54d2736ba9f0b792b43f63b05525a5fceccd5c524e093819f333421c80a06e5f";
+    public const string ExpectedSha256 = "7b3047bcc6e168d6d2af3940badb2c87f2133d64491215046decc4d0cb5cf84e";
     public const int ExpectedSchemaVersion = 2;
     public static readonly string[] AllowedRuntimeStates = { "NOT_RUN", "NOT_VERIFIED" };
     /// <summary>

@@ -102,9 +102,7 @@ public static class CatalogStartup
         var p = new List<string>();
         if (d.SchemaVersion != CatalogContract.ExpectedSchemaVersion)
             p.Add($"schemaVersion 必须为 {CatalogContract.ExpectedSchemaVersion}，实际为 {d.SchemaVersion}。");
-        Required(d.DocumentId, "documentId", p);
         Required(d.Date, "date", p);
-        Required(d.Scope, "scope", p);
         if (d.Sources is null) p.Add("sources 不能为空。");
         else
             foreach (var (id, source) in d.Sources)

@@ -9,7 +9,7 @@ public static class SecretMasker
     public const string MaskedText = "***已脱敏***";
 
     /// <summary>空值的显示文字。</summary>
-    public const string EmptyText = "（空）";
+    private const string EmptyText = "（空）";
 
     /// <summary>给出秘密的掩码；空值给出 <see cref="EmptyText"/>。</summary>
     public static string Mask(string value) => string.IsNullOrEmpty(value) ? EmptyText : MaskedText;
