@@ -3,8 +3,8 @@ using System.Text.Json.Serialization;
 namespace PelteRex.Core.Catalog;
 
 /// <summary>
-/// One of the 22 frozen catalog entries. The nested parts have no initializer, so a part missing
-/// from the JSON stays null and CatalogStartup reports it.
+/// One of the 22 frozen catalog entries. The nested parts start as null, so a part missing from
+/// the JSON stays null and CatalogStartup reports it.
 /// </summary>
 public sealed class AgentCatalogEntry
 {
