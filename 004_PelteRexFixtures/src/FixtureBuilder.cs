@@ -281,7 +281,7 @@ public static class FixtureBuilder
             {
                 new FileBaseline(agent.ConfigPath, false, baselineHash,
                     "1111111111111111111111111111111111111111111111111111111111111111",
-                    "backups/tx/config.bak", "User"),
+                    "TX-FIX-EXTERNAL-CONFLICT/00-model.json.bak", "User"),
             },
             "夹具：原授权介质已确认", "夹具事务：预览后目标被外部修改");
         journalStore.Save(record);
@@ -338,13 +338,14 @@ public static class FixtureBuilder
         // entry counts the files in this directory, 2 here.
         var backupDir = Path.Combine(paths.BackupsDirectory, transactionId);
         Directory.CreateDirectory(backupDir);
-        File.WriteAllText(Path.Combine(backupDir, "a.json.bak"), MockConfigTemplates.NormalJson);
-        File.WriteAllText(Path.Combine(backupDir, "b.toml.bak"), MockConfigTemplates.NormalLineOriented);
+        File.WriteAllText(Path.Combine(backupDir, "00-model.json.bak"), MockConfigTemplates.NormalJson);
+        File.WriteAllText(Path.Combine(backupDir, "01-config.toml.bak"), MockConfigTemplates.NormalLineOriented);
 
         var journalStore = new FileTransactionJournalStore(paths.JournalDirectory);
         // Phase is forced to Applying, leaving the durable record mid-apply. Each FileBaseline's
-        // backup path is a literal relative string, so it must stay in step with the file names
-        // written under backupDir above.
+        // backup path is a literal string relative to the backups directory, so it must stay in step
+        // with the file names written under backupDir above and with the "<tx>/NN-<file>.bak" form
+        // RecoveryMaterialStore.PlanRelativePath gives, which restore checks before it reads a byte.
         var record = TransactionJournalRecord.Create(
             transactionId,
             first.Definition.EntryId,
@@ -352,8 +353,8 @@ public static class FixtureBuilder
             TransactionDirection.Apply,
             new[]
             {
-                new FileBaseline(first.ConfigPath, false, firstBaseline, firstActualHash, "backups/" + transactionId + "/a.json.bak", "User"),
-                new FileBaseline(second.ConfigPath, false, secondBaseline, secondOutputHash, "backups/" + transactionId + "/b.toml.bak", "User"),
+                new FileBaseline(first.ConfigPath, false, firstBaseline, firstActualHash, transactionId + "/00-model.json.bak", "User"),
+                new FileBaseline(second.ConfigPath, false, secondBaseline, secondOutputHash, transactionId + "/01-config.toml.bak", "User"),
             },
             "夹具：原授权介质已确认", "夹具事务：两文件事务在 A 替换后中断")
             .WithPhase(TransactionPhase.Applying);
@@ -401,14 +402,14 @@ public static class FixtureBuilder
         var transactionId = "TX-FIX-ROLLBACK-FAIL";
         var backupDir = Path.Combine(paths.BackupsDirectory, transactionId);
         Directory.CreateDirectory(backupDir);
-        var truncatedBackupPath = Path.Combine(backupDir, "a.json.bak");
+        var truncatedBackupPath = Path.Combine(backupDir, "00-model.json.bak");
         var wholeBytes = System.Text.Encoding.UTF8.GetBytes(MockConfigTemplates.NormalJson);
         // Only the first third of the UTF-8 bytes is written, so a 900-byte template leaves a
         // 300-byte backup. The cut may fall inside a multi-byte character, which is harmless
         // because raw bytes are written. The report below compares this file's hash with A's
         // baseline, the value a restore would expect the backup to hold.
         File.WriteAllBytes(truncatedBackupPath, wholeBytes[..(wholeBytes.Length / 3)]);
-        File.WriteAllText(Path.Combine(backupDir, "b.toml.bak"), MockConfigTemplates.NormalLineOriented);
+        File.WriteAllText(Path.Combine(backupDir, "01-config.toml.bak"), MockConfigTemplates.NormalLineOriented);
 
         var journalStore = new FileTransactionJournalStore(paths.JournalDirectory);
         // Same two-file layout as the interrupted write, but direction is Rollback. Replaying it
@@ -420,8 +421,8 @@ public static class FixtureBuilder
             TransactionDirection.Rollback,
             new[]
             {
-                new FileBaseline(first.ConfigPath, false, firstBaseline, firstActualHash, "backups/" + transactionId + "/a.json.bak", "User"),
-                new FileBaseline(second.ConfigPath, false, secondBaseline, secondOutputHash, "backups/" + transactionId + "/b.toml.bak", "User"),
+                new FileBaseline(first.ConfigPath, false, firstBaseline, firstActualHash, transactionId + "/00-model.json.bak", "User"),
+                new FileBaseline(second.ConfigPath, false, secondBaseline, secondOutputHash, transactionId + "/01-config.toml.bak", "User"),
             },
             "夹具：原授权介质已确认", "夹具事务：备份损坏的恢复尝试")
             .WithPhase(TransactionPhase.Applying);
@@ -442,7 +443,7 @@ public static class FixtureBuilder
                 ["A 备份实际哈希"] = MockAgent.Sha256OfFile(truncatedBackupPath),
                 ["A 备份损坏"] = (MockAgent.Sha256OfFile(truncatedBackupPath) != firstBaseline).ToString(),
                 ["A 当前=事务输出"] = (first.CurrentSha256() == firstActualHash).ToString(),
-                ["B 备份完好"] = (MockAgent.Sha256OfFile(Path.Combine(backupDir, "b.toml.bak")) == secondBaseline).ToString(),
+                ["B 备份完好"] = (MockAgent.Sha256OfFile(Path.Combine(backupDir, "01-config.toml.bak")) == secondBaseline).ToString(),
             },
             new Dictionary<string, SecretFileRole>
             {
@@ -487,7 +488,7 @@ public static class FixtureBuilder
         Directory.CreateDirectory(backupDir);
         // The backup holds the full template and is listed as AllowedSecretBearing, so the secret
         // scan treats it as a permitted location.
-        File.WriteAllText(Path.Combine(backupDir, "model.json.bak"), MockConfigTemplates.NormalJson);
+        File.WriteAllText(Path.Combine(backupDir, "00-model.json.bak"), MockConfigTemplates.NormalJson);
 
         var journalStore = new FileTransactionJournalStore(paths.JournalDirectory);
         var record = TransactionJournalRecord.Create(
@@ -499,7 +500,7 @@ public static class FixtureBuilder
             {
                 new FileBaseline(filePath, false, baseline,
                     "2222222222222222222222222222222222222222222222222222222222222222",
-                    "backups/TX-FIX-COLD-START/model.json.bak", "User"),
+                    "TX-FIX-COLD-START/00-model.json.bak", "User"),
             },
             "夹具：未确认介质身份", "夹具事务：冷启动后仍有未完成事务")
             .WithPhase(TransactionPhase.Applying);
@@ -526,7 +527,7 @@ public static class FixtureBuilder
                 ["可安全放弃"] = decision.MaySafeAbandon.ToString(),
                 ["可关闭事务"] = decision.MayCloseTransaction.ToString(),
             },
-            new Dictionary<string, SecretFileRole> { [filePath] = SecretFileRole.AllowedSecretBearing, [Path.Combine(backupDir, "model.json.bak")] = SecretFileRole.AllowedSecretBearing });
+            new Dictionary<string, SecretFileRole> { [filePath] = SecretFileRole.AllowedSecretBearing, [Path.Combine(backupDir, "00-model.json.bak")] = SecretFileRole.AllowedSecretBearing });
     }
 
     private static FixtureInstance BuildCopyDiskRefused(string root)
@@ -547,7 +548,7 @@ public static class FixtureBuilder
             {
                 new FileBaseline(agent.ConfigPath, false, baseline,
                     "3333333333333333333333333333333333333333333333333333333333333333",
-                    "backups/TX-FIX-COPY-DISK/model.json.bak", "User"),
+                    "TX-FIX-COPY-DISK/00-model.json.bak", "User"),
             },
             "夹具：确认为普通文件复制", "夹具事务：复制盘上的未完成事务");
         journalStore.Save(record);

@@ -63,6 +63,30 @@ public sealed class FixtureTests : IDisposable
         Assert.All(expected, item => Assert.Equal(item.Value, facts[item.Kind][item.Fact]));
     }
 
+    [Theory]
+    [InlineData(FixtureScenarioKind.ExternalConflict, ApplyOutcomeKind.PartialConflict)]
+    [InlineData(FixtureScenarioKind.WriteInterrupted, ApplyOutcomeKind.ConfigRestored)]
+    [InlineData(FixtureScenarioKind.RollbackFailure, ApplyOutcomeKind.RecoveryRequired)]
+    [InlineData(FixtureScenarioKind.ColdStartRecovery, ApplyOutcomeKind.RecoveryRequired)]
+    [InlineData(FixtureScenarioKind.CopyDiskRefused, ApplyOutcomeKind.RecoveryRequired)]
+    public void JournaledScenario_RestoresAsItsMediaAndBackupsAllow(FixtureScenarioKind kind, ApplyOutcomeKind expected)
+    {
+        var instance = FixtureBuilder.Build(kind, _root);
+        var files = RealFileOperations.Instance;
+        var engine = new ConfigTransactionEngine(new FileTransactionJournalStore(instance.Paths.JournalDirectory), files,
+            new RecoveryMaterialStore(files, instance.Paths.BackupsDirectory, NoCloudSyncDetector.Instance), new ScriptedPermissionGuard(),
+            expectedRoot: _root, ownership: new OfflineFixtureWriteOwnership(_root),
+            trustedRecoveryAdapters: new HashSet<string> { instance.Journal!.AdapterId });
+        var before = instance.CurrentSha256;
+
+        var result = engine.Restore(instance.Journal.TransactionId, RecoveryAuthorizationPolicy.Decide(instance.MediaIdentity, true, false));
+
+        Assert.Equal(expected, result.Kind);
+        // Only the interrupted write is put back to its baseline; a refused or failed restore leaves the target as it was.
+        Assert.Equal(kind == FixtureScenarioKind.WriteInterrupted ? instance.BaselineSha256 : before, instance.CurrentSha256);
+        if (expected == ApplyOutcomeKind.RecoveryRequired) Assert.NotEmpty(result.RetainedMaterials);
+    }
+
     [Fact]
     public void SanitizedKey_SecretsStayInAllowedFilesAndDiagnosticsAreMasked()
     {
