@@ -4,6 +4,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using PelteRex.Core.Config;
 using PelteRex.Core.Disclosure;
+using PelteRex.Core.Flow;
 using PelteRex.Core.Paths;
 using PelteRex.Core.Secrets;
 using PelteRex.Core.Transactions;
@@ -550,9 +551,7 @@ public sealed class MockAgent
     public void AppendConfigDirect(string text) => File.AppendAllText(ConfigPath, text, Utf8NoBom);
 
     /// <summary>Lower-case hex SHA-256 of the UTF-8 bytes without BOM.</summary>
-    public static string Sha256OfText(string text) =>
-        Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(text))).ToLowerInvariant();
+    public static string Sha256OfText(string text) => OfflineMockTarget.Sha256OfText(text);
 
-    public static string Sha256OfFile(string path) =>
-        Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(path))).ToLowerInvariant();
+    public static string Sha256OfFile(string path) => OfflineMockTarget.Sha256OfFile(path);
 }

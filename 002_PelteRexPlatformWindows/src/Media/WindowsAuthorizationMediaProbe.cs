@@ -1,6 +1,8 @@
 using System.Globalization;
 using System.Security.Cryptography;
+using PelteRex.Core.Download;
 using PelteRex.Core.Media;
+using PelteRex.Core.Transactions;
 
 namespace PelteRex.Platform.Windows.Media;
 
@@ -80,7 +82,7 @@ public sealed class WindowsAuthorizationMediaProbe : IAuthorizationMediaProbe
             var fieldsValid = true;
             if (document.Version != WindowsAuthorizationDocumentCodec.SupportedVersion) { failures.Add("AUTH_VERSION_UNSUPPORTED"); fieldsValid = false; }
             if (!string.Equals(document.ProductId, _productId, StringComparison.Ordinal) || _productId.Length == 0) { failures.Add("AUTH_PRODUCT_MISMATCH"); fieldsValid = false; }
-            if (!IsSha256Hex(document.DeviceSerialSha256)) { failures.Add("AUTH_DEVICE_HASH_INVALID"); fieldsValid = false; }
+            if (!ReleaseManifestParser.IsSha256Hex(document.DeviceSerialSha256)) { failures.Add("AUTH_DEVICE_HASH_INVALID"); fieldsValid = false; }
             if (document.ExpiresUtc <= document.NotBeforeUtc) { failures.Add("AUTH_VALIDITY_INVALID"); fieldsValid = false; }
             else if (now < document.NotBeforeUtc) { failures.Add("AUTH_NOT_YET_VALID"); fieldsValid = false; }
             else if (now >= document.ExpiresUtc) { failures.Add("AUTH_EXPIRED"); fieldsValid = false; }
@@ -110,8 +112,8 @@ public sealed class WindowsAuthorizationMediaProbe : IAuthorizationMediaProbe
         {
             if (!device.IsUsb || !device.IsRemovable || device.IsSystemDisk) { failures.Add("DEVICE_NOT_REMOVABLE_USB"); copyEvidence = true; }
             if (string.IsNullOrWhiteSpace(device.HardwareSerial)) failures.Add("DEVICE_SERIAL_UNAVAILABLE");
-            else if (document is not null && IsSha256Hex(document.DeviceSerialSha256)
-                     && !string.Equals(Sha256Hex(device.HardwareSerial), document.DeviceSerialSha256, StringComparison.OrdinalIgnoreCase))
+            else if (document is not null && ReleaseManifestParser.IsSha256Hex(document.DeviceSerialSha256)
+                     && !string.Equals(RecoveryMaterialStore.Sha256OfText(device.HardwareSerial), document.DeviceSerialSha256, StringComparison.OrdinalIgnoreCase))
             {
                 failures.Add("DEVICE_SERIAL_MISMATCH");
                 copyEvidence = true;
@@ -159,8 +161,4 @@ public sealed class WindowsAuthorizationMediaProbe : IAuthorizationMediaProbe
         catch (ArgumentException) { return null; }
     }
 
-    private static bool IsSha256Hex(string? value) => value is { Length: 64 } && value.All(Uri.IsHexDigit);
-
-    private static string Sha256Hex(string value) =>
-        Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(value))).ToLowerInvariant();
 }
