@@ -65,9 +65,7 @@ public static class FreezeRecordFactory
         ArgumentNullException.ThrowIfNull(catalog);
         return new AgentFreezeRegistry(catalog.Entries.Select(entry =>
         {
-            var source = entry.SourceIds
-                .Select(id => catalog.Sources.TryGetValue(id, out var found) ? found : null)
-                .FirstOrDefault(found => found is not null);
+            var source = CatalogPresentation.Sources(catalog, entry.Id).FirstOrDefault();
             return new AgentFreezeRecord(
                 CatalogEntryId: entry.Id,
                 ProductId: entry.Id,
