@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using PelteRex.Core.Transactions;
 
 namespace PelteRex.Core.Distribution;
 
@@ -42,20 +43,7 @@ public sealed class DistributionTaskStore(string path)
     {
         var protectedBytes = Protect(JsonSerializer.SerializeToUtf8Bytes(snapshot, DistributionCatalogCodec.JsonOptions));
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
-        var tmp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
-        try
-        {
-            using (var file = new FileStream(tmp, FileMode.CreateNew, FileAccess.Write, FileShare.None))
-            {
-                file.Write(protectedBytes);
-                file.Flush(true);
-            }
-            File.Move(tmp, path, true);
-        }
-        finally
-        {
-            if (File.Exists(tmp)) File.Delete(tmp);
-        }
+        FileTransactionJournalStore.ReplaceViaTemp(path, path + "." + Guid.NewGuid().ToString("N") + ".tmp", protectedBytes);
     }
 
     /// <summary>
