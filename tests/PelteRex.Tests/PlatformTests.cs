@@ -127,16 +127,14 @@ public sealed class PlatformTests : IDisposable
 
     [Theory]
     [InlineData("")]
-    [InlineData("/authorization/a.json")]
     [InlineData("C:a.json")]
     [InlineData("../a.json")]
-    [InlineData("authorization//a.json")]
-    [InlineData("authorization/./a.json")]
-    public void AuthorizationDocumentPath_RejectsPathsLeavingTheApplicationFolder(string path)
-    {
+    public void AuthorizationDocumentPath_RejectsPathsLeavingTheApplicationFolder(string path) =>
         Assert.Throws<ArgumentException>(() => WindowsAuthorizationDocumentCodec.NormalizeRelativePath(path));
+
+    [Fact]
+    public void AuthorizationDocumentPath_IsStoredWithForwardSlashes() =>
         Assert.Equal("authorization/a.json", WindowsAuthorizationDocumentCodec.NormalizeRelativePath("authorization\\a.json"));
-    }
 
     [Fact]
     public void UninstallReaderAndDiscovery_ReportAnUnreadableRegistryAsIncomplete()

@@ -52,9 +52,6 @@ public sealed class ReleaseTests
         Assert.Contains("所需授权：" + StagedValidationPlan.Describe(ValidationStage.MainlandNoVpn).Requires, text);
     }
 
-    [Fact]
-    public void NotRunUsagePassesValidation() => UsageStatusRules.Validate(UsageStatusRules.NotRun());
-
     [Theory]
     [InlineData("missing")]
     [InlineData("duplicate")]

@@ -3,6 +3,7 @@ using PelteRex.Core.Config;
 using PelteRex.Core.Media;
 using PelteRex.Core.Paths;
 using PelteRex.Core.Transactions;
+using PelteRex.Fixtures;
 using Xunit;
 
 namespace PelteRex.Tests;
@@ -21,18 +22,13 @@ public sealed class TransactionTests : IDisposable
 
     public void Dispose() => Directory.Delete(_root, recursive: true);
 
-    private sealed class Lease : ITransactionWriteOwnership
-    {
-        public IDisposable? TryAcquire(IReadOnlyList<string> paths) => new MemoryStream();
-    }
-
     private static MediaIdentityResult Identity(MediaIdentityOutcome outcome) => new(outcome, "测试证据", "测试", "2026-12-13");
 
     // A fresh engine over the same folders, as after a restart.
     private ConfigTransactionEngine Engine() => new(
         new FileTransactionJournalStore(JournalDir), RealFileOperations.Instance,
         new RecoveryMaterialStore(RealFileOperations.Instance, BackupsDir, NoCloudSyncDetector.Instance),
-        new ScriptedPermissionGuard(), null, null, TargetRoot, new Lease(), new HashSet<string> { "adapter" });
+        new ScriptedPermissionGuard(), null, null, TargetRoot, new OfflineFixtureWriteOwnership(TargetRoot), new HashSet<string> { "adapter" });
 
     private byte[]? WriteTarget(string? text)
     {
