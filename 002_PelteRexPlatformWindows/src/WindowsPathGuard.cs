@@ -63,15 +63,14 @@ public static class WindowsPathGuard
         {
             return new PathGuardResult(false, PathRejectionKind.CrossScope, "路径不在当前用户作用域内，已拒绝修改其他用户或系统目录。", full, linked);
         }
-        // An expectedRoot that does not exist on disk disables this check rather than rejecting
-        // the path.
-        if (!string.IsNullOrEmpty(expectedRoot) && Directory.Exists(expectedRoot))
+        // An expectedRoot that does not exist on disk yet is still enforced.
+        if (!string.IsNullOrEmpty(expectedRoot))
         {
             var root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(expectedRoot));
             var actual = Path.GetFullPath(full);
-            // The separator is appended so that root C:\a\b does not accept C:\a\bc; the root
-            // itself matches through the equality test.
-            if (!actual.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)
+            // The separator is appended so that root C:\a\b does not accept C:\a\bc; a drive root
+            // keeps its own. The root itself matches through the equality test.
+            if (!actual.StartsWith(Path.EndsInDirectorySeparator(root) ? root : root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)
                 && !string.Equals(actual, root, StringComparison.OrdinalIgnoreCase))
             {
                 return new PathGuardResult(false, PathRejectionKind.CrossScope, "实际解析路径已经离开预期目录：" + root, actual, linked);

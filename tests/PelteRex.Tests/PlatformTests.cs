@@ -34,8 +34,8 @@ public sealed class PlatformTests : IDisposable
         Assert.Contains(link, linked.ReparsePoints);
         Assert.False(physical.Ok);
         Assert.Contains(link, physical.ReparsePoints);
-        // A root that does not exist yet disables containment; once it exists, leaving it is refused.
-        Assert.True(outside.Ok);
+        // Leaving the root is refused whether or not the root exists yet.
+        Assert.False(outside.Ok);
         Assert.False(escaped.Ok);
     }
 
@@ -151,7 +151,7 @@ public sealed class PlatformTests : IDisposable
         Assert.Equal("NO_EXACT_MATCH", complete.ReasonCode);
         if (!OperatingSystem.IsWindows())
         {
-            Assert.Equal(4, new WindowsUninstallRegistryReader().ReadInstalledApplications().ReadErrors.Count);
+            Assert.Equal(3, new WindowsUninstallRegistryReader().ReadInstalledApplications().ReadErrors.Count);
             Assert.Equal("REGISTRY_READ_INCOMPLETE", new WindowsInstalledApplicationDiscovery().Discover(query).ReasonCode);
         }
     }

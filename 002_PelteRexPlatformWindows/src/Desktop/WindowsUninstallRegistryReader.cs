@@ -34,15 +34,14 @@ public sealed class WindowsUninstallRegistryReader : IWindowsUninstallRegistry
     private const string UninstallPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
 
     /// <summary>
-    /// Reads both hives in both registry views; entries seen by more than one read are added once
-    /// per read and never merged.
+    /// Reads HKLM in both registry views and HKCU once, since its Software key is shared by both
+    /// views; entries seen by more than one read are added once per read and never merged.
     /// </summary>
     public WindowsUninstallSnapshot ReadInstalledApplications()
     {
         var entries = new List<WindowsUninstallEntry>();
         var errors = new List<string>();
         ReadHive(RegistryHive.CurrentUser, RegistryView.Registry64, "HKCU", entries, errors);
-        ReadHive(RegistryHive.CurrentUser, RegistryView.Registry32, "HKCU", entries, errors);
         ReadHive(RegistryHive.LocalMachine, RegistryView.Registry64, "HKLM", entries, errors);
         ReadHive(RegistryHive.LocalMachine, RegistryView.Registry32, "HKLM", entries, errors);
         return new WindowsUninstallSnapshot(entries, errors);

@@ -55,10 +55,9 @@ public sealed class WindowsWinVerifyTrustPublisherVerifier : IWindowsFileTrustVe
         {
             var file = new NativeFileInfo { cbStruct = (uint)Marshal.SizeOf<NativeFileInfo>(), pcwszFilePath = Marshal.StringToCoTaskMemUni(path) };
             _file = Marshal.AllocCoTaskMem(Marshal.SizeOf<NativeFileInfo>()); Marshal.StructureToPtr(file, _file, false); _filePath = file.pcwszFilePath;
-            // Revocation is not checked and URL retrieval uses the cache only, so verification
-            // never waits on the network. dwStateAction 0 keeps no state, so no close call is
-            // needed.
-            var data = new NativeTrustData { cbStruct = (uint)Marshal.SizeOf<NativeTrustData>(), dwUIChoice = 2 /*NoUI*/, fdwRevocationChecks = 0, dwUnionChoice = 1 /*FILE*/, pFile = _file, dwStateAction = 0, dwProvFlags = 0x00001010 /* CACHE_ONLY_URL_RETRIEVAL|REVOCATION_CHECK_NONE */, dwUIContext = 0 };
+            // Revocation is checked for the whole chain except the root, so a revoked signing
+            // certificate fails. dwStateAction 0 keeps no state, so no close call is needed.
+            var data = new NativeTrustData { cbStruct = (uint)Marshal.SizeOf<NativeTrustData>(), dwUIChoice = 2 /*NoUI*/, fdwRevocationChecks = 1 /*WHOLECHAIN*/, dwUnionChoice = 1 /*FILE*/, pFile = _file, dwStateAction = 0, dwProvFlags = 0x00000080 /* REVOCATION_CHECK_CHAIN_EXCLUDE_ROOT */, dwUIContext = 0 };
             Pointer = Marshal.AllocCoTaskMem(Marshal.SizeOf<NativeTrustData>()); Marshal.StructureToPtr(data, Pointer, false);
         }
         /// <summary>
