@@ -45,6 +45,7 @@ public partial class App
         {
             var exitCode = MockLoopRunner.Run(mockLoopPath);
             Shutdown(exitCode);
+            return;
         }
         if (uiGatePath is not null)
         {

@@ -100,7 +100,7 @@ public static class MockLoopRunner
             ModeKey = "离线 Mock 模式：仅可丢弃目录 + 假 Key + 夹具适配器；不接触真实 Agent、真实凭据或真实介质。",
             TargetRoot = panel.TargetRoot,
             ConfigPath = panel.ConfigPath,
-            TargetIsDroppable = false,
+            TargetIsDroppable = true,
             ConfigSha256Before = beforeSha,
             ConfigSha256AfterApply = afterApplySha,
             ConfigSha256AfterRestore = afterRestoreSha,
