@@ -120,7 +120,7 @@ public sealed class AlphaTests
         var claimed = matrix with
         {
             Service = matrix.Service with { BillingObserved = true, EvidenceReference = " " },
-            Agents = new[] { agent },
+            Agents = new[] { agent, new AgentAlphaCapability("CAT-02", "Kimi", false, false, false, false, false, true, "ev", "2026-12-13", "声称无 VPN") },
         };
 
         var problems = AlphaCapabilityRules.Validate(claimed);
@@ -128,6 +128,7 @@ public sealed class AlphaTests
         Assert.Contains(problems, p => p.Contains("AGENT_LOADED"));
         Assert.Contains(problems, p => p.StartsWith("billingObserved=true 但没有证据引用"));
         Assert.Contains(problems, p => p.Contains("没有证据引用") && p.StartsWith("CAT-01"));
+        Assert.Contains(problems, p => p.StartsWith("CAT-02") && p.Contains("REQUEST_SUCCEEDED"));
         Assert.Throws<InvalidOperationException>(() => AlphaCapabilityRules.EnsureValid(claimed));
     }
 

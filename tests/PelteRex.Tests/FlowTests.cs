@@ -130,7 +130,7 @@ public sealed class FlowTests : IDisposable
         var sha = target.CurrentSha256();
         new FileTransactionJournalStore(Path.Combine(_root, "journal")).Save(TransactionJournalRecord.Create(
             txId, "fixture.offline-mock", target.Adapter.Binding.AdapterId, TransactionDirection.Apply,
-            [new FileBaseline(target.ConfigPath, false, sha, sha, null, "User")], target.Identity.Evidence, "中断的写入"));
+            [new FileBaseline(Path.Combine(target.Root, "added.json"), true, "ABSENT", sha, null, "User")], target.Identity.Evidence, "中断的写入"));
 
         var readOnly = new StartupRecoverySession(engine, () => target.Identity, mutationAvailable: false);
         var listed = Assert.Single(readOnly.Scan());
@@ -142,6 +142,7 @@ public sealed class FlowTests : IDisposable
         Assert.Equal(ApplyOutcomeKind.BlockedBySafetyCheck, session.Restore(txId, userConfirmed: false).Kind);
         Assert.Equal(ApplyOutcomeKind.BlockedBySafetyCheck, session.Restore("TX-UNKNOWN", userConfirmed: true).Kind);
         Assert.Equal(ApplyOutcomeKind.RecoveryRequired, session.Restore("UNCONFIRMABLE-JOURNAL", userConfirmed: true).Kind);
+        Assert.Equal(ApplyOutcomeKind.ConfigRestored, session.Restore(txId, userConfirmed: true).Kind);
     }
 
     [Fact]
@@ -162,6 +163,16 @@ public sealed class FlowTests : IDisposable
         Assert.Equal(entry.Id, selected.SelectedEntryId);
         // The flow starts without a probed medium, so new actions stay blocked.
         Assert.False(selected.CanPrepareAgent);
+
+        // A clean preview does not enable Apply while the media gate refuses, and a reason from an
+        // earlier blocked preview does not stay behind.
+        flow.ConfigureService("alpha", requiresKeyForThisService: true, alphaSelected: true);
+        var preview = new ConfigPreview("TX", "adapter", entry.Id, [], [new ConfigFieldChange("model", "a", "b", false)], "改动", false, null, []);
+        Assert.Equal("预览已阻断", flow.ShowPreview(preview).Heading);
+        var shown = flow.ShowPreview(preview, [FakeKey]);
+        Assert.Equal(FlowStep.Preview, shown.Step);
+        Assert.False(shown.CanApply);
+        Assert.Equal(selected.BlockedReasons, shown.BlockedReasons);
 
         var plan = flow.CreateDownloadPlan(Path.Combine(_root, "downloads"))!;
         Assert.False(plan.Ok);

@@ -53,6 +53,11 @@ public static class AlphaCapabilityRules
                 problems.Add($"{label}：不能在没有 AGENT_LOADED 的情况下声称 REQUEST_SUCCEEDED。");
             }
 
+            if (capability.MainlandNoVpnVerified && !capability.RequestSucceeded)
+            {
+                problems.Add($"{label}：不能在没有 REQUEST_SUCCEEDED 的情况下声称 MAINLAND_NO_VPN_VERIFIED。");
+            }
+
             // An agent entry needs a reference and an observation time only when AnyAchieved is
             // set. A blank reference is therefore accepted while nothing is marked achieved.
             if (capability.AnyAchieved && string.IsNullOrWhiteSpace(capability.EvidenceReference))

@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using PelteRex.Core.Catalog;
 
 namespace PelteRex.Core.Catalog;
@@ -128,13 +129,14 @@ public static class CatalogPresentation
     };
 
     /// <summary>
-    /// Plain substring checks on lowercased text, first match wins, so an entry mentioning both
-    /// "cli" and "web" becomes Cli. The result is always flagged heuristic, even for Unknown.
+    /// Plain substring checks on lowercased text, with "cli" only as a whole word; first match
+    /// wins, so an entry mentioning both "cli" and "web" becomes Cli. The result is always flagged
+    /// heuristic, even for Unknown.
     /// </summary>
     private static (AgentProductForm Form, bool Heuristic) InferProductForm(AgentCatalogEntry entry)
     {
         var text = (entry.OfficialAccess + " " + entry.ProductIdentity).ToLowerInvariant();
-        if (text.Contains("命令行", StringComparison.Ordinal) || text.Contains("cli", StringComparison.Ordinal))
+        if (text.Contains("命令行", StringComparison.Ordinal) || Regex.IsMatch(text, "(?<![a-z])cli(?![a-z])"))
         {
             return (AgentProductForm.Cli, true);
         }

@@ -20,6 +20,7 @@ public sealed class NoviceFlow
     private readonly IExternalNavigator _navigator;
     private readonly ChineseLog _log;
     private bool _serviceRequiresSecret;
+    private IReadOnlyList<string> _selectionBlockedReasons = Array.Empty<string>();
 
     /// <summary>
     /// Only the catalogue and the binding are required; every other dependency has a fallback. The
@@ -130,6 +131,7 @@ public sealed class NoviceFlow
             blocked.Add("本机存在未完成的配置写入事务：先按恢复说明处理，再开始新的写入。");
         }
 
+        _selectionBlockedReasons = blocked;
         State = new FlowState(
             FlowStep.PrepareAgent,
             "第 2 步：" + entry.OriginalName,
@@ -311,9 +313,9 @@ public sealed class NoviceFlow
             body += "\n\n" + preview.PlaintextDisclosureText;
         }
 
-        // This is a copy, so the reasons already shown stay intact and the previous state's list
-        // is not modified.
-        var blocked = new List<string>(State.BlockedReasons);
+        // This is a copy of the reasons from SelectAgent, so a reason from an earlier blocked
+        // preview does not carry over and the selection's list is not modified.
+        var blocked = new List<string>(_selectionBlockedReasons);
         if (preview.Blocked)
         {
             blocked.Add("预览被阻断：不能在损坏或未验证的配置上写入。");
@@ -330,7 +332,7 @@ public sealed class NoviceFlow
             State.CanPrepareAgent,
             true,
             true,
-            !preview.Blocked && OpenTransactions.Count == 0,
+            !preview.Blocked && OpenTransactions.Count == 0 && RestrictedActionGate.DecideForNewActions(MediaIdentity).Allowed,
             null,
             State.Usage);
         return State;

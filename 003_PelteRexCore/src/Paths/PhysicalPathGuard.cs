@@ -78,9 +78,10 @@ public sealed class ReparseAwarePathGuard : IPhysicalPathGuard
         if (!string.IsNullOrWhiteSpace(expectedRoot))
         {
             // Trimming first and then appending exactly one separator keeps C:\data2 from counting
-            // as inside C:\data. The match ignores case on every platform.
+            // as inside C:\data; a drive root keeps its own separator. The match ignores case on
+            // every platform.
             string root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(expectedRoot));
-            bool inside = fullPath.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)
+            bool inside = fullPath.StartsWith(Path.EndsInDirectorySeparator(root) ? root : root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)
                           || string.Equals(fullPath, root, StringComparison.OrdinalIgnoreCase);
             if (!inside)
             {
