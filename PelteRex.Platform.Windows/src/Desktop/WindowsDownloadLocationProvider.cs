@@ -12,12 +12,12 @@ public sealed class WindowsDownloadLocationProvider : IDownloadLocationProvider
     /// <summary>
     /// Default threshold is 20 GiB: 20 × 1024 × 1024 × 1024 = 21,474,836,480 bytes.
     /// </summary>
-    public WindowsDownloadLocationProvider(long minimumAvailableBytes = 20L * 1024 * 1024 * 1024)
+    public WindowsDownloadLocationProvider(long minimumAvailableBytes = DownloadLocationPolicy.DefaultMinimumAvailableBytes)
         : this(ReadCurrentVolumes, minimumAvailableBytes)
     {
     }
 
-    public WindowsDownloadLocationProvider(Func<IReadOnlyList<DownloadVolumeSnapshot>> readVolumes, long minimumAvailableBytes = 20L * 1024 * 1024 * 1024)
+    public WindowsDownloadLocationProvider(Func<IReadOnlyList<DownloadVolumeSnapshot>> readVolumes, long minimumAvailableBytes = DownloadLocationPolicy.DefaultMinimumAvailableBytes)
     {
         _readVolumes = readVolumes ?? throw new ArgumentNullException(nameof(readVolumes));
         _minimumAvailableBytes = minimumAvailableBytes;
@@ -25,7 +25,7 @@ public sealed class WindowsDownloadLocationProvider : IDownloadLocationProvider
 
     public DownloadLocationDecision Plan(long estimatedPackageBytes)
     {
-        return DownloadLocationPolicy.Select(_readVolumes(), estimatedPackageBytes, _minimumAvailableBytes, @"D:\");
+        return DownloadLocationPolicy.Select(_readVolumes(), estimatedPackageBytes, _minimumAvailableBytes, DownloadLocationPolicy.PreferredRoot);
     }
 
     public ExplicitDownloadFolderDecision ValidateExplicitFolder(string? candidate)
