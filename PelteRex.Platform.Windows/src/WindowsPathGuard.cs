@@ -21,10 +21,10 @@ public static class WindowsPathGuard
         }
         // The cross-platform string checks run first; a path they reject is never expanded or
         // touched on disk.
-        var relative = PathSafety.InspectDownloadPath(path);
-        if (relative.Kind != PathRejectionKind.None)
+        var stringCheck = PathSafety.InspectDownloadPath(path);
+        if (stringCheck.Kind != PathRejectionKind.None)
         {
-            return new PathGuardResult(false, relative.Kind, relative.Reason, path, Array.Empty<string>());
+            return new PathGuardResult(false, stringCheck.Kind, stringCheck.Reason, path, Array.Empty<string>());
         }
         var full = Path.GetFullPath(path);
         var linked = new List<string>();

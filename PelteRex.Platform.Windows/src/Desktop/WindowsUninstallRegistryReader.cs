@@ -134,10 +134,10 @@ public sealed class WindowsInstalledApplicationDiscovery
             // With read errors, an empty match list may hide the entry, so it is reported as
             // incomplete rather than absent.
             var reason = snapshot.ReadErrors.Count > 0 ? "REGISTRY_READ_INCOMPLETE" : "NO_EXACT_MATCH";
-            var unknown = snapshot.ReadErrors.Count > 0
+            var message = snapshot.ReadErrors.Count > 0
                 ? "卸载注册表读取不完整，不能诚实确认是否已安装。"
                 : "HKCU/HKLM 卸载注册表中没有产品名与发布者均精确匹配的条目。";
-            return Unknown(query, reason, unknown, matches);
+            return Unknown(query, reason, message, matches);
         }
         // Unread entries could add a duplicate install, so read errors block Found even when a
         // match exists.
