@@ -237,14 +237,14 @@ public static class FixtureBuilder
 
         // The flag starts false and is set only when parsing throws. It is reported under 解析失败, so
         // True here means the broken text was detected.
-        var parses = false;
+        var parseFailed = false;
         try
         {
             JsonNode.Parse(agent.ReadConfig());
         }
         catch (System.Text.Json.JsonException)
         {
-            parses = true;
+            parseFailed = true;
         }
 
         return new FixtureInstance(
@@ -258,7 +258,7 @@ public static class FixtureBuilder
             BaselineSha256: agent.CurrentSha256(),
             new Dictionary<string, string>
             {
-                ["解析失败"] = parses.ToString(),
+                ["解析失败"] = parseFailed.ToString(),
                 ["当前哈希"] = agent.CurrentSha256(),
             },
             new Dictionary<string, SecretFileRole> { [agent.ConfigPath] = SecretFileRole.AllowedSecretBearing });

@@ -87,7 +87,7 @@ public static class MockConfigTemplates
 
 /// <summary>
 /// 离线确定性配置适配器：解析 <see cref="MockAgent"/> 目标，生成脱敏预览。
-/// 只实现跨引擎契约的解析/预览；任何写入执行都属于切片 3（事务核心）。
+/// 只实现跨引擎契约的解析/预览；任何写入执行都属于事务核心。
 /// </summary>
 public sealed class MockNativeConfigAdapter : INativeConfigAdapter
 {
@@ -148,7 +148,7 @@ public sealed class MockNativeConfigAdapter : INativeConfigAdapter
             "夹具适配器：证据状态为未验证，禁止进入真实写入路径。",
         };
         var changes = new List<ConfigFieldChange>();
-        var hadWarnings = false;
+        var blocked = false;
         var reason = string.Empty;
         string summary;
 
@@ -156,7 +156,7 @@ public sealed class MockNativeConfigAdapter : INativeConfigAdapter
         // JsonNode.Parse.
         if (!_agent.ConfigExists)
         {
-            hadWarnings = true;
+            blocked = true;
             reason = "目标配置为 ABSENT：首次创建路径留待切片 3 的事务核心处理。";
             summary = reason;
             blockers.Add("ABSENT 目标没有可读备份，不能按「已有配置」处理。");
@@ -174,7 +174,7 @@ public sealed class MockNativeConfigAdapter : INativeConfigAdapter
             }
             catch (Exception failure) when (failure is JsonException or FormatException)
             {
-                hadWarnings = true;
+                blocked = true;
                 reason = "配置语法损坏，不能生成预览：" + failure.Message;
                 summary = reason;
                 blockers.Add("语法损坏时不得盲写，保持原样。");
@@ -186,7 +186,7 @@ public sealed class MockNativeConfigAdapter : INativeConfigAdapter
         return Task.FromResult(new ConfigPreview(
             transactionId, Binding.AdapterId, draft.EntryId, targets, changes, summary,
             RequiresPlaintextDisclosure: true, PlaintextDisclosureText: PlaintextDisclosure.Compose(_agent.Definition.OriginalName, _agent.ConfigPath),
-            Warnings: blockers, Blocked: hadWarnings, BlockReason: reason));
+            Warnings: blockers, Blocked: blocked, BlockReason: reason));
     }
 
     public Task<ApplyOutcome> ApplyAsync(ConfigPreview preview, CancellationToken cancellationToken)
