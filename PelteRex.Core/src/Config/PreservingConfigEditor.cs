@@ -118,9 +118,9 @@ public static class PreservingConfigEditor
 
         foreach (var (edit, index, key) in matchedLines)
         {
-            var original2 = lines[index];
-            var hasCr = original2.EndsWith('\r');
-            var stripped = StripLineEnding(original2);
+            var originalLine = lines[index];
+            var hasCr = originalLine.EndsWith('\r');
+            var stripped = StripLineEnding(originalLine);
             // Only the leading whitespace is kept: "  port = 1" gives the indent "  ".
             var indent = stripped[..^stripped.TrimStart().Length];
             // The whole line is rewritten, so anything after the value on that line is replaced

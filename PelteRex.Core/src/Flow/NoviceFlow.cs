@@ -343,7 +343,7 @@ public sealed class NoviceFlow
         ArgumentNullException.ThrowIfNull(result);
         // Only the ConfigWriteVerified layer is rewritten; every other layer passes through
         // unchanged. The transaction id becomes evidence only when IsConfigWritten is true.
-        var states = State.Usage with
+        var usage = State.Usage with
         {
             Layers = State.Usage.Layers.Select(layer =>
             {
@@ -365,7 +365,7 @@ public sealed class NoviceFlow
         };
         // Validation runs before State is replaced, so an exception from it leaves the previous
         // State untouched.
-        UsageStatusRules.Validate(states);
+        UsageStatusRules.Validate(usage);
 
         // The title follows Kind, while the usage layer above follows IsConfigWritten.
         // AdapterUncertain has no case of its own and gets the generic title.
@@ -412,7 +412,7 @@ public sealed class NoviceFlow
             result.Kind == ApplyOutcomeKind.ConfigWritten
                 ? null
                 : FailureExplanation.For(MapReason(result.Kind), result.ChineseMessage),
-            states);
+            usage);
         return State;
     }
 

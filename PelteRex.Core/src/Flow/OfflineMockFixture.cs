@@ -84,10 +84,10 @@ public sealed class OfflineMockTarget : IDisposable
         var configPath = Path.Combine(root, "mock-agent.config.json");
         // The config path is checked against the now existing root before any byte is written. A
         // refusal here still leaves the directory in place.
-        var written = guard.Inspect(configPath, expectedRoot: root);
-        if (!written.Ok)
+        var config = guard.Inspect(configPath, expectedRoot: root);
+        if (!config.Ok)
         {
-            throw new InvalidOperationException($"离线 Mock 目标初始化被拒绝：{written.ChineseMessage}");
+            throw new InvalidOperationException($"离线 Mock 目标初始化被拒绝：{config.ChineseMessage}");
         }
         // With no BOM, the file bytes equal Encoding.UTF8.GetBytes(Template), so
         // Sha256OfFile(configPath) equals Sha256OfText(Template). Every Create overwrites an
