@@ -9,7 +9,7 @@ public sealed record LogEntry(
     string Message,
     IReadOnlyDictionary<string, string> Fields)
 {
-    public string ToChineseLine(string? secrets = null)
+    public string ToChineseLine(string? secret = null)
     {
         var builder = new System.Text.StringBuilder();
         builder.Append(Timestamp.ToString("yyyy-MM-dd HH:mm:ss"));
@@ -25,9 +25,9 @@ public sealed record LogEntry(
             builder.Append(field.Value);
         }
         var line = builder.ToString();
-        // When secrets is given, the whole assembled line is redacted, including field keys as
+        // When secret is given, the whole assembled line is redacted, including field keys as
         // well as values.
-        return secrets is null ? line : SecretMasker.Redact(line, [secrets]);
+        return secret is null ? line : SecretMasker.Redact(line, [secret]);
     }
 
     public string LevelText => Level switch

@@ -852,9 +852,9 @@ public sealed class ConfigTransactionEngine
                 var stagingPath = StagingPath(file.Path, transactionId);
                 if (_files.FileExists(stagingPath))
                 {
-                    if (record.ContainsSecret && !_materials.IsSafeSecretPath(stagingPath, out var ownershipReason))
+                    if (record.ContainsSecret && !_materials.IsSafeSecretPath(stagingPath, out var secretPathReason))
                     {
-                        return new SafeAbandonResult(false, ownershipReason, [], [stagingPath]);
+                        return new SafeAbandonResult(false, secretPathReason, [], [stagingPath]);
                     }
                     if (!TryCheckPhysicalPaths(file.Path, stagingPath, out var pathReason))
                     {
@@ -964,9 +964,9 @@ public sealed class ConfigTransactionEngine
         {
             return new StagingCleanup(false, string.Empty, "暂存文件不存在，无需清理。");
         }
-        if (containsSecret && !_materials.IsSafeSecretPath(stagingPath, out var ownershipReason))
+        if (containsSecret && !_materials.IsSafeSecretPath(stagingPath, out var secretPathReason))
         {
-            return new StagingCleanup(false, ownershipReason, ownershipReason + "；已保留暂存文件与恢复材料，未删除任何字节。");
+            return new StagingCleanup(false, secretPathReason, secretPathReason + "；已保留暂存文件与恢复材料，未删除任何字节。");
         }
         if (!TryCheckPhysicalPaths(targetPath, stagingPath, out var pathReason))
         {
