@@ -462,7 +462,7 @@ public sealed class ConfigTransactionEngine
             {
                 return new ConfigRestoreResult(ApplyOutcomeKind.RecoveryRequired, transactionId, TransactionPhase.RecoveryRequired, [], "恢复记录归属无法确认：未写入，保留材料。", []);
             }
-            foreach (var file in record!.Files)
+            foreach (var file in record.Files)
             {
                 var pathCheck = ReparseAwarePathGuard.Instance.Inspect(file.Path, _expectedRoot);
                 if (!pathCheck.Ok)
@@ -632,7 +632,7 @@ public sealed class ConfigTransactionEngine
                 {
                     // The staging file that failed the read-back is kept. Both it and the backup
                     // are listed as pending before the throw turns this file into an IoError.
-                    pending.Add(staging!);
+                    pending.Add(staging);
                     RetainForRecovery(file, pending);
                     throw new System.IO.IOException("恢复暂存内容读回哈希不匹配：未替换目标，保留材料。");
                 }

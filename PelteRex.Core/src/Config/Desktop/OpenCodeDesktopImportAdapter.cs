@@ -130,7 +130,7 @@ public sealed class OpenCodeDesktopImportAdapter : INativeConfigAdapter, IDispos
         var revealed = draft.Secret.Reveal();
         var edits = new List<FieldEdit> { new FieldEdit(ApiKeyField, revealed), new FieldEdit(BaseUrlField, baseUrl) };
         var edit = PreservingConfigEditor.ApplyJson(current, edits);
-        if (!edit.Ok) return Blocked(transactionId, targets, edit.FailureChinese!);
+        if (!edit.Ok) return Blocked(transactionId, targets, edit.FailureChinese);
         var changes = new List<ConfigFieldChange> { new(ApiKeyField, ExistingSecretMask(current), draft.Secret.MaskedForPreview(), true) };
         changes.Add(new ConfigFieldChange(BaseUrlField, ExistingBaseUrlPreview(current), SafeBaseUrlPreview(baseUrl), false));
         var notes = new List<string> { "只生成/更新显式传入的 opencode.json 导入文件；未搜索 OpenCode Desktop 真实配置或私有数据库。", "官方格式与字段已有公共文档证据，但 Windows Desktop 具体版本、加载路径和真实请求尚未冻结。" };
