@@ -2,7 +2,7 @@ namespace PelteRex.Core.Config;
 
 /// <summary>
 /// One candidate config file the device currently has on disk (or did at restore-point time).
-/// The adapter's <see cref="ProductConfig.Binding"/> resolves which one(s) actually own the
+/// The adapter's <see cref="INativeConfigAdapter.Binding"/> resolves which one(s) actually own the
 /// requested field path on a given device.
 /// </summary>
 public sealed record ConfigTargetFile(
