@@ -462,7 +462,7 @@ public sealed class ConfigTransactionEngine
             {
                 return new ConfigRestoreResult(ApplyOutcomeKind.RecoveryRequired, transactionId, TransactionPhase.RecoveryRequired, [], "恢复记录归属无法确认：未写入，保留材料。", []);
             }
-            foreach (var file in record!.Files)
+            foreach (var file in record.Files)
             {
                 var pathCheck = ReparseAwarePathGuard.Instance.Inspect(file.Path, _expectedRoot);
                 if (!pathCheck.Ok)
@@ -632,7 +632,7 @@ public sealed class ConfigTransactionEngine
                 {
                     // The staging file that failed the read-back is kept. Both it and the backup
                     // are listed as pending before the throw turns this file into an IoError.
-                    pending.Add(staging!);
+                    pending.Add(staging);
                     RetainForRecovery(file, pending);
                     throw new System.IO.IOException("恢复暂存内容读回哈希不匹配：未替换目标，保留材料。");
                 }
@@ -852,9 +852,9 @@ public sealed class ConfigTransactionEngine
                 var stagingPath = StagingPath(file.Path, transactionId);
                 if (_files.FileExists(stagingPath))
                 {
-                    if (record.ContainsSecret && !_materials.IsSafeSecretPath(stagingPath, out var ownershipReason))
+                    if (record.ContainsSecret && !_materials.IsSafeSecretPath(stagingPath, out var secretPathReason))
                     {
-                        return new SafeAbandonResult(false, ownershipReason, [], [stagingPath]);
+                        return new SafeAbandonResult(false, secretPathReason, [], [stagingPath]);
                     }
                     if (!TryCheckPhysicalPaths(file.Path, stagingPath, out var pathReason))
                     {
@@ -964,9 +964,9 @@ public sealed class ConfigTransactionEngine
         {
             return new StagingCleanup(false, string.Empty, "暂存文件不存在，无需清理。");
         }
-        if (containsSecret && !_materials.IsSafeSecretPath(stagingPath, out var ownershipReason))
+        if (containsSecret && !_materials.IsSafeSecretPath(stagingPath, out var secretPathReason))
         {
-            return new StagingCleanup(false, ownershipReason, ownershipReason + "；已保留暂存文件与恢复材料，未删除任何字节。");
+            return new StagingCleanup(false, secretPathReason, secretPathReason + "；已保留暂存文件与恢复材料，未删除任何字节。");
         }
         if (!TryCheckPhysicalPaths(targetPath, stagingPath, out var pathReason))
         {
