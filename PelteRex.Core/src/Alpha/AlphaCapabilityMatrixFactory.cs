@@ -3,7 +3,7 @@ using PelteRex.Core.Catalog;
 namespace PelteRex.Core.Alpha;
 
 /// <summary>
-/// 搬迁阶段登记的本地矩阵来源：<c>verification/ALPHA_LIVE_PROBE_20261004.json</c>
+/// 登记的本地矩阵来源：<c>verification/ALPHA_LIVE_PROBE_20261004.json</c>
 /// 与 <c>verification/alpha-preflight-ds-handoff-20261004/</c> 下的两份 LIVE 证据。
 /// </summary>
 public static class AlphaCapabilityMatrixFactory

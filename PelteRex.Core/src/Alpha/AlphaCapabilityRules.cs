@@ -2,7 +2,7 @@ using PelteRex.Core.Catalog;
 
 namespace PelteRex.Core.Alpha;
 
-/// <summary>能力语义规则的唯一代码依据（transfer-alpha 手册 §3.3、§5.2、§27.3）。</summary>
+/// <summary>能力语义规则的唯一代码依据。</summary>
 public static class AlphaCapabilityRules
 {
     /// <summary>
@@ -115,7 +115,7 @@ public static class AlphaCapabilityRules
     }
 
     /// <summary>
-    /// 必须写死的反推断表述（§3.3）：任何从 true 推向更高层布尔值的尝试都必须失败。
+    /// 必须写死的反推断表述：任何从 true 推向更高层布尔值的尝试都必须失败。
     /// </summary>
     public static readonly IReadOnlyList<string> NonInferenceNotes = new[]
     {

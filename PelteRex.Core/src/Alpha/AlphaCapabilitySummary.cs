@@ -1,7 +1,7 @@
 namespace PelteRex.Core.Alpha;
 
 /// <summary>
-/// 责任 7：界面摘要的分段生成。phase-7-A 的界面只能直接复用这里的结果，
+/// 界面摘要的分段生成。界面只能直接复用这里的结果，
 /// 不应该自己重新拼接状态措辞，否则就是“界面另起一套状态定义来源”。
 /// </summary>
 public static class AlphaCapabilitySummary
@@ -41,7 +41,7 @@ public static class AlphaCapabilitySummary
     }
 
     /// <summary>
-    /// phase-7-A 直接使用的五段摘要正文（换行连接）。生成后即过禁用词扫描：
+    /// 界面直接使用的五段摘要正文（换行连接）。生成后即过禁用词扫描：
     /// 正文一旦出现 <see cref="ForbiddenPhrases"/> 中的过度承诺措辞就立即抛出异常。
     /// </summary>
     public static string ComposeUiText(AlphaCapabilityMatrix matrix)
@@ -60,7 +60,7 @@ public static class AlphaCapabilitySummary
         return text;
     }
 
-    /// <summary>全部五段摘要里绝不能出现的表述（§16、§18.2、§26 统一拒绝全部兼容/全部可用）。</summary>
+    /// <summary>全部五段摘要里绝不能出现的表述（统一拒绝全部兼容/全部可用）。</summary>
     public static readonly IReadOnlyList<string> ForbiddenPhrases = new[]
     {
         "全部可用",

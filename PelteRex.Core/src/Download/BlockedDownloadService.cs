@@ -1,8 +1,8 @@
 namespace PelteRex.Core.Download;
 
 /// <summary>
-/// 占位下载实现（Phase 1）：从不发起任何网络请求，也绝不落实体。
-/// 真实下载实现与其授权门禁在 Phase 2 建立；在那之前这是唯一允许注册进 App 的下载实现。
+/// 占位下载实现：从不发起任何网络请求，也绝不落实体。
+/// 真实下载实现与其授权门禁尚未建立；在那之前这是唯一允许注册进 App 的下载实现。
 /// </summary>
 public sealed class BlockedDownloadService : IDownloadService
 {

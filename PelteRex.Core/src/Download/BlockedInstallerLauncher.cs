@@ -6,7 +6,7 @@ namespace PelteRex.Core.Download;
 public sealed record LaunchOutcome(LaunchOutcomeKind Kind, string ChineseMessage);
 
 /// <summary>
-/// 占位安装器启动器（Phase 1）：启动前安全检查的完整逻辑随 Phase 2 建立，
+/// 占位安装器启动器：启动前安全检查的完整逻辑尚未建立，
 /// 当前只保留接口与"永不启动"的占位实现。
 /// </summary>
 public sealed class BlockedInstallerLauncher : IInstallerLauncher

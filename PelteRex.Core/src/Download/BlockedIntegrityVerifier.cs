@@ -1,7 +1,7 @@
 namespace PelteRex.Core.Download;
 
 /// <summary>
-/// 占位完整性校验（Phase 1）：从不返回"通过"，也绝不假称哈希/来源可信。
+/// 占位完整性校验：从不返回"通过"，也绝不假称哈希/来源可信。
 /// 真实下载下来的可执行文件由冻结发行清单与平台签名校验来判定。
 /// </summary>
 public sealed class BlockedIntegrityVerifier : IFileIntegrityVerifier

@@ -6,7 +6,7 @@ using PelteRex.Core.Catalog;
 namespace PelteRex.Core.Download;
 
 /// <summary>
-/// External request for constructing a download plan. In the second PelteRex desktop slice this will come from native UI intent.
+/// External request for constructing a download plan. Later this will come from native UI intent.
 /// No method from this type performs network access or writes files. Factory only combines deterministic local data.
 /// </summary>
 public sealed record DownloadPlanRequest(

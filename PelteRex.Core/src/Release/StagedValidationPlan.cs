@@ -26,7 +26,7 @@ public sealed record StageRecord(
     };
 }
 
-/// <summary>阶段计划。它维护 PRODUCT_RELEASE_SPINE 第 9 步顺序，但不宣称产品已发布。</summary>
+/// <summary>阶段计划。它维护验证阶段的顺序，但不宣称产品已发布。</summary>
 public sealed class StagedValidationPlan
 {
     private readonly Dictionary<ValidationStage, StageRecord> _records = new();
