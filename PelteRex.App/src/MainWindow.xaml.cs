@@ -175,7 +175,7 @@ public partial class MainWindow : Window
         TopUpUrlText.Text = "账号余额以 Alpha 官网为准";
         TopUpUrlText.ToolTip = "https://alpha.example/console/topup";
         AlphaCapabilityText.Text = AlphaCapabilitySummary.ComposeUiText(
-            AlphaCapabilityMatrixFactory.FromExistingEvidence20261004(report.Catalog.Catalog));
+            AlphaCapabilityMatrixFactory.FromExistingEvidence(report.Catalog.Catalog));
 
         LogList.ItemsSource = report.LogSink.Entries.Select(entry => entry.ToChineseLine()).ToList();
 

@@ -99,7 +99,7 @@ public sealed class AlphaTests
         var shipped = Path.Combine(AppContext.BaseDirectory, "data", "PELTEREX_AGENT_CATALOG_v0.5.json");
         var catalog = CatalogStartup.Load(shipped, CatalogContract.ExpectedSha256).Catalog!;
 
-        var matrix = AlphaCapabilityMatrixFactory.FromExistingEvidence20261004(catalog);
+        var matrix = AlphaCapabilityMatrixFactory.FromExistingEvidence(catalog);
 
         Assert.Empty(AlphaCapabilityRules.Validate(matrix));
         Assert.Equal(CatalogContract.ExpectedItemCount, matrix.AgentCount);
@@ -109,13 +109,13 @@ public sealed class AlphaTests
         Assert.Contains("22 个条目中 0 个有已达成证据", lines[1]);
         Assert.StartsWith("计费未核对", lines[4]);
         Assert.Equal(string.Join("\n", lines), AlphaCapabilitySummary.ComposeUiText(matrix));
-        Assert.Contains("目录不可用", AlphaCapabilitySummary.ComposeUiLines(AlphaCapabilityMatrixFactory.FromExistingEvidence20261004(null!))[1]);
+        Assert.Contains("目录不可用", AlphaCapabilitySummary.ComposeUiLines(AlphaCapabilityMatrixFactory.FromExistingEvidence(null!))[1]);
     }
 
     [Fact]
     public void CapabilityMatrix_ClaimsWithoutLadderOrEvidenceAreRefused()
     {
-        var matrix = AlphaCapabilityMatrixFactory.FromExistingEvidence20261004(null!);
+        var matrix = AlphaCapabilityMatrixFactory.FromExistingEvidence(null!);
         var agent = new AgentAlphaCapability("CAT-01", "Meta AI", false, false, false, false, true, false, "", "", "声称成功");
         var claimed = matrix with
         {

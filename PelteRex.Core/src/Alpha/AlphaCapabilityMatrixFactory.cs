@@ -35,7 +35,7 @@ public static class AlphaCapabilityMatrixFactory
     /// 逐 Agent 的状态从“未运行”起步——目录里并没有“N 个 Agent 兼容 Alpha”的记录。
     /// 目录为 null 时得到不含 Agent 条目的矩阵。
     /// </summary>
-    public static AlphaCapabilityMatrix FromExistingEvidence20261004(AgentCatalogDocument catalog)
+    public static AlphaCapabilityMatrix FromExistingEvidence(AgentCatalogDocument catalog)
     {
         // Both true flags need a non-blank reference and time to pass Validate. The joined
         // reference list and the fixed date supply them. Billing stays false because no billing
