@@ -5,4 +5,4 @@ namespace PelteRex.Core.Download;
 /// </summary>
 public sealed record DownloadPlan(string CatalogRevision, string EntryId, string OriginalName,
     string AssetUrl, string Version, string Architecture, string ExpectedSha256,
-    TrustBasis Trust, string LocalFileName, string OfficialLandingPage);
+    TrustBasis Trust, string LocalFileName, string AssetOrigin);

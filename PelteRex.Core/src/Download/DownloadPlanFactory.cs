@@ -187,7 +187,7 @@ public static class DownloadPlanFactory
             ExpectedSha256: request.ExpectedSha256,
             Trust: trust,
             LocalFileName: localLeaf,
-            OfficialLandingPage: assetUri.GetLeftPart(UriPartial.Authority));
+            AssetOrigin: assetUri.GetLeftPart(UriPartial.Authority));
 
         return new DownloadPlanResult(
             true,
