@@ -138,7 +138,7 @@ public sealed class AlphaQuotaClient
     {
         // With auto-redirect off, a 3xx reaches the status check and fails. The 10 s timeout
         // surfaces as the timeout message.
-        var client = new HttpClient(new HttpClientHandler
+        return new HttpClient(new HttpClientHandler
         {
             AllowAutoRedirect = false,
             UseCookies = false
@@ -146,7 +146,6 @@ public sealed class AlphaQuotaClient
         {
             Timeout = TimeSpan.FromSeconds(10)
         };
-        return client;
     }
 
     internal static async Task<string> ReadBoundedBodyAsync(

@@ -46,8 +46,7 @@ public static class CatalogPresentation
             // With no source ids, or a first id absent from catalog.Sources, the row's
             // OfficialEntryUrl stays empty rather than throwing.
             var sourceId = entry.SourceIds.FirstOrDefault() ?? string.Empty;
-            CatalogSource? source = null;
-            _ = catalog.Sources.TryGetValue(sourceId, out source);
+            catalog.Sources.TryGetValue(sourceId, out var source);
             rows.Add(new CatalogDisplayRow(
                 Index: i + 1,
                 EntryId: entry.Id,

@@ -163,8 +163,7 @@ public static class DistributionPublisher
             // Staging is a sibling of the output under the same parent, so the final
             // Directory.Move is a rename within one directory. The random GUID keeps concurrent
             // runs from sharing a staging folder.
-            var stagingBase = Path.Combine(parent, ".pelterex-publish-" + Guid.NewGuid().ToString("N"));
-            staging = stagingBase;
+            staging = Path.Combine(parent, ".pelterex-publish-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(staging);
 
             // Files are grouped by bare file name with ordinal, case-sensitive matching. A catalog
