@@ -155,7 +155,7 @@ public static class AgentSourceDirectory
         if (d.AutomaticArtifactFailoverEnabled) p.Add("automaticArtifactFailoverEnabled 必须为 false。");
         if (d.Entries is null) { p.Add("entries 不能为空。"); return p; }
         // A wrong count is reported but the loop still runs, so per-entry problems are listed too.
-        if (d.Entries.Count != 22) p.Add("entries 必须完整包含 22 条。");
+        if (d.Entries.Count != CatalogContract.ExpectedItemCount) p.Add("entries 必须完整包含 22 条。");
         var ids = new HashSet<string>(StringComparer.Ordinal);
         var names = new HashSet<string>(StringComparer.Ordinal);
         var urls = new HashSet<string>(StringComparer.OrdinalIgnoreCase);

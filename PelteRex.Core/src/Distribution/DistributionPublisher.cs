@@ -259,7 +259,7 @@ public static class DistributionPublisher
     {
         // The cap is 2 * 1024 * 1024 = 2,097,152 UTF-8 bytes, checked before any JSON parsing.
         if (string.IsNullOrWhiteSpace(envelopeJson)
-            || Encoding.UTF8.GetByteCount(envelopeJson) > 2 * 1024 * 1024)
+            || Encoding.UTF8.GetByteCount(envelopeJson) > DistributionCatalogCodec.MaximumEnvelopeBytes)
         {
             throw new PublisherException("CATALOG_SIZE", "签名目录为空或超过大小上限。");
         }
