@@ -84,9 +84,9 @@ public static partial class PlaintextDisclosure
             }
         }
         var following = clause[index..];
-        foreach (var shortNegation in TrailingNegations())
+        foreach (var trailingNegation in TrailingNegations())
         {
-            if (following.Contains(shortNegation, StringComparison.Ordinal))
+            if (following.Contains(trailingNegation, StringComparison.Ordinal))
             {
                 return true;
             }

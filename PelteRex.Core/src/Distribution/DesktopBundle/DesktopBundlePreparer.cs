@@ -128,12 +128,12 @@ public sealed partial class DesktopBundlePreparer
             EnsureSafe(preflight.Plan.SourceRoot, preflight.Plan.SourceRoot);
             EnsureSafe(finalRoot, parent);
 
-            var state = preflight.Plan with
+            var preparedPlan = preflight.Plan with
             {
                 State = DesktopBundlePlanState.PreparedOfflineAwaitingExplicitInstallationConfirmation,
                 Files = stagedFiles
             };
-            return Accept("BUNDLE_PREPARED_OFFLINE", "声明文件集合已复制到显式隔离目录并复核路径、长度和 SHA-256；原文件保留。未解析包内容、依赖图、签名或 manifest 架构，尚未安装。", state);
+            return Accept("BUNDLE_PREPARED_OFFLINE", "声明文件集合已复制到显式隔离目录并复核路径、长度和 SHA-256；原文件保留。未解析包内容、依赖图、签名或 manifest 架构，尚未安装。", preparedPlan);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Security.Cryptography.CryptographicException or ArgumentException)
         {
