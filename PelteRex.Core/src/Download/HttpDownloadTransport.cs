@@ -20,7 +20,7 @@ public sealed class HttpDownloadTransport : IDownloadTransport, IDisposable
     /// Upper bound for the timer: a <see cref="CancellationTokenSource"/> accepts at most uint.MaxValue - 1
     /// milliseconds (about 49.7 days).
     /// </summary>
-    public const double MaxTimeoutMilliseconds = (double)uint.MaxValue - 1.0;
+    public const double MaxTimeoutMilliseconds = uint.MaxValue - 1.0;
 
     private readonly HttpClient _client;
     private readonly TimeSpan _timeout;
