@@ -163,8 +163,7 @@ public static class DistributionPublisher
             // Staging is a sibling of the output under the same parent, so the final
             // Directory.Move is a rename within one directory. The random GUID keeps concurrent
             // runs from sharing a staging folder.
-            var stagingBase = Path.Combine(parent, ".pelterex-publish-" + Guid.NewGuid().ToString("N"));
-            staging = stagingBase;
+            staging = Path.Combine(parent, ".pelterex-publish-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(staging);
 
             // Files are grouped by bare file name with ordinal, case-sensitive matching. A catalog
@@ -260,7 +259,7 @@ public static class DistributionPublisher
     {
         // The cap is 2 * 1024 * 1024 = 2,097,152 UTF-8 bytes, checked before any JSON parsing.
         if (string.IsNullOrWhiteSpace(envelopeJson)
-            || Encoding.UTF8.GetByteCount(envelopeJson) > 2 * 1024 * 1024)
+            || Encoding.UTF8.GetByteCount(envelopeJson) > DistributionCatalogCodec.MaximumEnvelopeBytes)
         {
             throw new PublisherException("CATALOG_SIZE", "签名目录为空或超过大小上限。");
         }
