@@ -111,7 +111,7 @@ public partial class MainWindow : Window
             : null;
 
         BannerText.Text = "当前是 Windows 开发候选版：真实 Agent 下载、配置与授权 U 盘仍待验收。Alpha 账号余额查询未接通，请在官网查看；此页面不收集 Key。";
-        // B5.4 约束：限制原因必须显式可见，不只能通过 UIAutomation 访问。
+        // 约束：限制原因必须显式可见，不只能通过 UIAutomation 访问。
         RestrictedText.Text = $"受限动作：{report.RestrictedAction.ReasonCode} —— {report.RestrictedAction.ChineseMessage}";
 
         // In design mode both texts set just above are overwritten.
@@ -682,7 +682,7 @@ public partial class MainWindow : Window
 
     private void OnMockRestoreClick(object sender, RoutedEventArgs e)
     {
-        // B8.6A：先恢复阻断启动期间由 StartupRecovery 扫描到的事务，再初始化/恢复 Mock。
+        // 先恢复阻断启动期间由 StartupRecovery 扫描到的事务，再初始化/恢复 Mock。
         if (_startupRecovery is not null)
         {
             // Only the first pending transaction is handled per click, and the method returns

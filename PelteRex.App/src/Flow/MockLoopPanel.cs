@@ -7,15 +7,15 @@ using PelteRex.Platform.Windows;
 namespace PelteRex.App.Flow;
 
 /// <summary>
-/// 离线 Mock 闭环面板控制器（ADR-0010：可丢弃目录 + 假 Key + 夹具适配器 + 确定性判据）。
+/// 离线 Mock 闭环面板控制器（可丢弃目录 + 假 Key + 夹具适配器 + 确定性判据）。
 /// 负责把启动恢复入口已判定安全的交易日志、真实分区化事务引擎、应用层 Key-only 向导与
 /// 夹具可丢弃目录接成可反复重复的离线 Mock 循环；不联网，绝不触碰真实 Agent 目录、真实
-/// 凭据或真实介质，除夹具生成的临时私有目录外不产出任何磁盘副作用（对应 ADR-0010 §2.B）。
-/// 这是对已闭环的组件集成（FixtureTarget + 向导 + 引擎）的一层应用层接线（AR/CR/EOS-030）。
+/// 凭据或真实介质，除夹具生成的临时私有目录外不产出任何磁盘副作用。
+/// 这是对已闭环的组件集成（FixtureTarget + 向导 + 引擎）的一层应用层接线。
 /// </summary>
 public sealed class MockLoopPanel
 {
-    /// <summary>离线 Mock 模式恒显示的不可据此现场审核的醒目提示（ADR-0010 D2 纪律）。</summary>
+    /// <summary>离线 Mock 模式恒显示的不可据此现场审核的醒目提示。</summary>
     public const string ModeLabel =
         "离线 Mock 模式：仅可丢弃目录 + 假 Key + 夹具适配器；不接触真实 Agent、真实凭据或真实介质。";
 
@@ -65,7 +65,7 @@ public sealed class MockLoopPanel
         FileTransactionJournalStore journalStore = new(_paths.JournalDirectory);
         try
         {
-            // 启动恢复入口已处理精确匹配；本层仅用作保险：仍有未完成事务则失败安全，保持只读（AR F2）。
+            // 启动恢复入口已处理精确匹配；本层仅用作保险：仍有未完成事务则失败安全，保持只读。
             if (journalStore.LoadAll().Any(record => ConfigTransactionEngine.IsOpen(record.Phase)))
             {
                 return "存在未完成事务：先从启动恢复入口处理；未初始化目标。";
@@ -146,7 +146,7 @@ public sealed class MockLoopPanel
 
     /// <summary>
     /// 抓取面板可记录快照（状态、目标、SHA-256、阻断项、事务编号、上次结果码）；
-    /// 可写入 PoC 自检日志事实面，供 EOS-030 灰度试点记录复用（AR/CR/EOS-030）。
+    /// 可写入 PoC 自检日志事实面，供灰度试点记录复用。
     /// </summary>
     public MockLoopSnapshot Snapshot(string note)
     {
