@@ -53,7 +53,7 @@ internal sealed record WindowsUpdateServices(
                 MessageBoxButton.YesNo,
                 MessageBoxImage.Question) == MessageBoxResult.Yes)
         {
-            DownloadLocations = new WindowsDownloadLocationProvider(21474836480L)
+            DownloadLocations = new WindowsDownloadLocationProvider(DownloadLocationPolicy.DefaultMinimumAvailableBytes)
         };
     }
 }

@@ -7,6 +7,7 @@ using System.Windows.Threading;
 using PelteRex.App.Alpha;
 using PelteRex.App.Updates;
 using PelteRex.Core.Branding;
+using PelteRex.Core.Catalog;
 
 namespace PelteRex.App.Startup;
 
@@ -24,10 +25,10 @@ internal static class BeginnerUiChecks
         ((TabItem)window.FindName("WindowsUpdateTab")).IsSelected = true;
 
         // Builds CAT-01 to CAT-22; the two-digit padding makes these strings match the guide ids.
-        var ids = Enumerable.Range(1, 22).Select(i => $"CAT-{i:00}").ToArray();
+        var ids = Enumerable.Range(1, CatalogContract.ExpectedItemCount).Select(i => $"CAT-{i:00}").ToArray();
         // The count and set-equality test together reject missing, extra or duplicated ids, and
         // every text field of every guide must be non-blank.
-        Check("S10-GUIDE-UI-01", AgentGuide.All.Count == 22 && AgentGuide.All.Select(x => x.Id).ToHashSet().SetEquals(ids) && ids.All(id =>
+        Check("S10-GUIDE-UI-01", AgentGuide.All.Count == CatalogContract.ExpectedItemCount && AgentGuide.All.Select(x => x.Id).ToHashSet().SetEquals(ids) && ids.All(id =>
         {
             var guide = AgentGuide.For(id);
             return new[] { guide.Manufacturer, guide.ShortDescription, guide.WhatItDoes, guide.BestFor, guide.WhyChoose, guide.BeforeYouStart }.All(x => !string.IsNullOrWhiteSpace(x));

@@ -50,11 +50,11 @@ public static class PelteRexBootstrapper
         }
 
         // 目录先行：按冻结哈希装载模型目录与来源目录
-        CatalogStartupResult startup = CatalogStartup.Load(CatalogData.ResolveCatalogPath(), "7b3047bcc6e168d6d2af3940badb2c87f2133d64491215046decc4d0cb5cf84e");
+        CatalogStartupResult startup = CatalogStartup.Load(CatalogData.ResolveCatalogPath(), CatalogContract.ExpectedSha256);
         CatalogLoadResult load = startup.Load;
 
         string sourcePath = SourceDirectoryData.ResolveSourcePath();
-        SourceDirectoryLoadResult source = AgentSourceDirectory.Load(sourcePath, "1af962264e5ce263ed5d564775dfbf61b6f4d8c95efdc9dd8df657fa08b0b89e");
+        SourceDirectoryLoadResult source = AgentSourceDirectory.Load(sourcePath, AgentSourceDirectory.ExpectedSha256);
         if (source.Ok)
         {
             // Entries with a null candidate list count as zero, so the total can never throw on
@@ -66,7 +66,7 @@ public static class PelteRexBootstrapper
                 ["修订"] = source.Document.Revision,
                 ["条目数"] = source.Document.Entries.Count.ToString(),
                 ["入口数"] = candidateCount.ToString(),
-                ["哈希"] = "1af962264e5ce263ed5d564775dfbf61b6f4d8c95efdc9dd8df657fa08b0b89e"
+                ["哈希"] = AgentSourceDirectory.ExpectedSha256
             });
         }
         else

@@ -24,7 +24,7 @@ internal static class SourceLinksRunner
         var agents = report.SourceDirectory.Document?.Entries ?? [];
         checks["mainCatalogReady"] = report.CatalogReady && !report.DesignMode;
         checks["sourceDirectoryReady"] = report.SourceDirectoryReady;
-        checks["allOriginalAgentsPresent"] = agents.Count == 22 && window.SourceAgentPicker.Items.Count == 22;
+        checks["allOriginalAgentsPresent"] = agents.Count == CatalogContract.ExpectedItemCount && window.SourceAgentPicker.Items.Count == CatalogContract.ExpectedItemCount;
 
         var linkOpenChecks = 0;
         foreach (var agent in agents)
