@@ -626,8 +626,8 @@ public partial class MainWindow : Window
             return;
         }
 
-        var blocker = panel.EnsureReady();
-        MockTargetText.Text = blocker ?? string.Empty;
+        var note = panel.EnsureReady();
+        MockTargetText.Text = note ?? string.Empty;
         RenderMock(panel, panel.State);
     }
 

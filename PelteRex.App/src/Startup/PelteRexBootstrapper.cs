@@ -32,8 +32,8 @@ public static class PelteRexBootstrapper
         steps.Add($"本机目录根：{paths.Root}");
         log.Info("已确定本机目录根。", new Dictionary<string, string> { ["根目录"] = paths.Root });
 
-        WindowsCloudSyncDetector verdict = new();
-        LocalDirectoryLayout layout = LocalDirectoryLayoutBuilder.EnsureCreated(paths, verdict);
+        WindowsCloudSyncDetector detector = new();
+        LocalDirectoryLayout layout = LocalDirectoryLayoutBuilder.EnsureCreated(paths, detector);
         steps.Add(layout.VerdictText);
         log.Info("已建立本机目录结构。", new Dictionary<string, string>
         {

@@ -26,7 +26,7 @@ internal static class SourceLinksRunner
         checks["sourceDirectoryReady"] = report.SourceDirectoryReady;
         checks["allOriginalAgentsPresent"] = agents.Count == CatalogContract.ExpectedItemCount && window.SourceAgentPicker.Items.Count == CatalogContract.ExpectedItemCount;
 
-        var linkOpenChecks = 0;
+        var domesticLinksExposed = 0;
         foreach (var agent in agents)
         {
             window.SourceAgentPicker.SelectedIndex = agents.IndexOf(agent);
@@ -34,7 +34,7 @@ internal static class SourceLinksRunner
                 .Where(MainlandSourcePolicy.IsDomesticCandidate)
                 .ToList();
             var domesticRows = window.SourceList.Items.Cast<SourceRow>().ToList();
-            linkOpenChecks += domesticRows.Count;
+            domesticLinksExposed += domesticRows.Count;
             checks[agent.EntryId + "_domesticOnly"] = domesticRows.Select(x => x.Url)
                 .SequenceEqual(expectedDomesticLinks.Select(x => x.Url));
             checks[agent.EntryId + "_unverifiedDisabled"] = !window.SourceOpenButton.IsEnabled && !window.SourceCopyButton.IsEnabled;
@@ -119,7 +119,7 @@ internal static class SourceLinksRunner
             RunId = Environment.GetEnvironmentVariable("PELTEREX_VERIFY_RUN_ID"),
             Result = passed ? "PASS_DOMESTIC_SOURCE_UI_GATE" : "FAIL_DOMESTIC_SOURCE_UI_GATE",
             DirectoryAgents = agents.Count,
-            DomesticLinksExposed = linkOpenChecks,
+            DomesticLinksExposed = domesticLinksExposed,
             LinkInspectionDocumentReads = 0,
             Checks = checks,
             Coverage = coverage,

@@ -33,11 +33,11 @@ internal static class WindowsMirrorFallbackChecks
 
         // The report's catalog needs at least one entry.
         var productId = report.Catalog.Catalog.Entries[0].Id;
-        var fineName = report.Catalog.Catalog.Entries[0].OriginalName;
+        var productName = report.Catalog.Catalog.Entries[0].OriginalName;
         // The payload is 32 bytes, 1 through 32. It must be longer than the 5-byte prefix for
         // interruption to be possible.
         var payload = Enumerable.Range(1, 32).Select(x => (byte)x).ToArray();
-        var release = Release(productId, fineName, payload);
+        var release = Release(productId, productName, payload);
         await InterruptedIdentity(checks, report, Path.Combine(directory,"interrupted"), release, payload);
         await TimeoutPaused(checks, report, Path.Combine(directory,"timeouts"), release, payload);
         await StatelessFallback(checks, report, Path.Combine(directory,"fallback"), release, payload);
@@ -232,10 +232,10 @@ internal static class WindowsMirrorFallbackChecks
     /// GetField returns null for an unknown name, so renaming a private field breaks this with a
     /// NullReferenceException.
     /// </summary>
-    private static void Set(object value, string name, object field) =>
-        value.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(value, field);
-    private static T Get<T>(object value, string name) =>
-        (T)value.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(value)!;
+    private static void Set(object target, string name, object value) =>
+        target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(target, value);
+    private static T Get<T>(object target, string name) =>
+        (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(target)!;
 
     private sealed class FixtureHttp(Func<HttpRequestMessage, int, HttpResponseMessage> response) : HttpMessageHandler
     {
