@@ -601,12 +601,12 @@ public partial class MainWindow : Window
 
     internal void ExerciseSourceEventForCheck(bool copy, object sender, RoutedEventArgs args)
         => HandleSourceClick(sender, args, copy);
-    private void OnCopyRegisterClick(object sender, RoutedEventArgs e)
+    private void OnOpenRegisterClick(object sender, RoutedEventArgs e)
     {
         OpenAlphaEntry("https://alpha.example/register?aff=REFERRAL_CODE", RegisterUrlText);
     }
 
-    private void OnCopyTopUpClick(object sender, RoutedEventArgs e)
+    private void OnOpenTopUpClick(object sender, RoutedEventArgs e)
     {
         OpenAlphaEntry("https://alpha.example/console/topup", TopUpUrlText);
     }

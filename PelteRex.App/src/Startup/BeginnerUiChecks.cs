@@ -64,8 +64,8 @@ internal static class BeginnerUiChecks
         // The extra window is closed in finally even if a check throws.
         try
         {
-            ((Button)alphaWindow.FindName("CopyRegisterButton")).RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
-            ((Button)alphaWindow.FindName("CopyTopUpButton")).RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+            ((Button)alphaWindow.FindName("OpenRegisterButton")).RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+            ((Button)alphaWindow.FindName("OpenTopUpButton")).RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             Check("S10-GUIDE-UI-07", launches.Count == 2 && launches[0].FileName == AlphaEntries.RegisterUrl && launches[1].FileName == AlphaEntries.TopUpUrl && launches.All(x => x.UseShellExecute), "实际按钮调用默认浏览器契约，夹具不打开外网不复制剪贴板。");
             // Extra query text on an allowed link is refused; the count staying at 2 shows refused
             // links never reach the launcher.
