@@ -7,6 +7,7 @@ using System.Windows.Threading;
 using PelteRex.App.Alpha;
 using PelteRex.App.Updates;
 using PelteRex.Core.Branding;
+using PelteRex.Core.Catalog;
 
 namespace PelteRex.App.Startup;
 
@@ -24,10 +25,10 @@ internal static class BeginnerUiChecks
         ((TabItem)window.FindName("WindowsUpdateTab")).IsSelected = true;
 
         // Builds CAT-01 to CAT-22; the two-digit padding makes these strings match the guide ids.
-        var ids = Enumerable.Range(1, 22).Select(i => $"CAT-{i:00}").ToArray();
+        var ids = Enumerable.Range(1, CatalogContract.ExpectedItemCount).Select(i => $"CAT-{i:00}").ToArray();
         // The count and set-equality test together reject missing, extra or duplicated ids, and
         // every text field of every guide must be non-blank.
-        Check("S10-GUIDE-UI-01", AgentGuide.All.Count == 22 && AgentGuide.All.Select(x => x.Id).ToHashSet().SetEquals(ids) && ids.All(id =>
+        Check("S10-GUIDE-UI-01", AgentGuide.All.Count == CatalogContract.ExpectedItemCount && AgentGuide.All.Select(x => x.Id).ToHashSet().SetEquals(ids) && ids.All(id =>
         {
             var guide = AgentGuide.For(id);
             return new[] { guide.Manufacturer, guide.ShortDescription, guide.WhatItDoes, guide.BestFor, guide.WhyChoose, guide.BeforeYouStart }.All(x => !string.IsNullOrWhiteSpace(x));
@@ -63,8 +64,8 @@ internal static class BeginnerUiChecks
         // The extra window is closed in finally even if a check throws.
         try
         {
-            ((Button)alphaWindow.FindName("CopyRegisterButton")).RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
-            ((Button)alphaWindow.FindName("CopyTopUpButton")).RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+            ((Button)alphaWindow.FindName("OpenRegisterButton")).RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+            ((Button)alphaWindow.FindName("OpenTopUpButton")).RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             Check("S10-GUIDE-UI-07", launches.Count == 2 && launches[0].FileName == AlphaEntries.RegisterUrl && launches[1].FileName == AlphaEntries.TopUpUrl && launches.All(x => x.UseShellExecute), "实际按钮调用默认浏览器契约，夹具不打开外网不复制剪贴板。");
             // Extra query text on an allowed link is refused; the count staying at 2 shows refused
             // links never reach the launcher.
