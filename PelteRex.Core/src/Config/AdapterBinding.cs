@@ -4,7 +4,7 @@ namespace PelteRex.Core.Config;
 
 /// <summary>
 /// Declaration for one external-product adapter (one product × version range × scope).
-/// Per ADR-010, an adapter must declare:
+/// An adapter must declare:
 ///   - which fields it owns (Reset/Get/Set scope)
 ///   - which fields it DOES NOT touch (Preserved area)
 ///   - all candidate config-file paths
