@@ -5,6 +5,5 @@ namespace PelteRex.Platform.Windows.Desktop;
 
 /// <summary>
 /// Describes a non-blocking process launch result with a Chinese message.
-/// Describes non-blocking process launch result with Chinese message。
 /// </summary>
 public sealed record ProcessOpenResult(bool Started, string ChineseMessage);

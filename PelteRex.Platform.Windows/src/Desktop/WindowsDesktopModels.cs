@@ -5,7 +5,6 @@ namespace PelteRex.Platform.Windows.Desktop;
 
 /// <summary>
 /// Identifies expected and actual fields used for installed application matching.
-/// Identifies expected and actual fields used for installed application matching。
 /// </summary>
 public sealed record InstalledApplicationQuery(
     string? ProductName,
@@ -15,7 +14,6 @@ public sealed record InstalledApplicationQuery(
 
 /// <summary>
 /// Describes a safe Chinese installed-application decision.
-/// Describes safe Chinese installed-application decision。
 /// </summary>
 public sealed record InstalledApplicationResult(
     InstalledApplicationStatus Status,
@@ -28,7 +26,6 @@ public sealed record InstalledApplicationResult(
 
 /// <summary>
 /// Decides whether installer trust matches the exact expected publisher.
-/// Decides whether installer trust matches exact expected publisher。
 /// </summary>
 public sealed record InstallerTrustResult(
     InstallerTrustStatus Status,
@@ -37,7 +34,6 @@ public sealed record InstallerTrustResult(
 {
     /// <summary>
     /// Indicates whether the installer subject is exactly trusted.
-    /// Indicates whether installer subject is exactly trusted。
     /// </summary>
     public bool IsTrusted => Status == InstallerTrustStatus.Trusted;
 }
